@@ -80,7 +80,7 @@ namespace TabletBridge {
   /// </summary>
   internal static void Verify(string file,string expected){using(var sha=SHA256.Create())using(var stream=File.OpenRead(file))if(!string.Equals(BitConverter.ToString(sha.ComputeHash(stream)).Replace("-",""),expected,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("설치 파일 검증에 실패했습니다. 설치 파일을 다시 받으세요.");}
   internal static string[] ValidatePayload(string directory){
-   string[] expected={"TabletBridge.exe","TabletBridge.exe.config","TabletBridge.ico","TabletBridge-Android-0.4.12.apk","README.md","THIRD-PARTY.md","VERIFICATION.md"};
+   string[] expected={"TabletBridge.exe","TabletBridge.exe.config","TabletBridge.ico","TabletBridge-Android-0.4.13.apk","README.md","THIRD-PARTY.md","VERIFICATION.md"};
    var files=Directory.GetFiles(directory,"*",SearchOption.AllDirectories);
    // The folder must hold exactly the seven listed files at its top level. An extra file, a
    // missing one, or any file in a subfolder is rejected.
@@ -133,7 +133,7 @@ namespace TabletBridge {
    string temporary=Path.Combine(Path.GetTempPath(),"TabletBridge-Setup-"+Guid.NewGuid().ToString("N"));
    Directory.CreateDirectory(temporary);
    progress.Report(new SetupProgress{Message="PC 프로그램을 확인합니다.",Percent=8});
-   string pcZip=ExtractResource("TabletBridge.InstallPayload",Path.Combine(temporary,"pc.zip"),"08C2D6F4B4F1A28529905C3636EF4B0735066C66ECFD4776F4376FEA767FF193");
+   string pcZip=ExtractResource("TabletBridge.InstallPayload",Path.Combine(temporary,"pc.zip"),InstallerPayload.PayloadHash);
    string pcDirectory=Path.Combine(temporary,"pc");SetupService.ExtractVerifiedArchive(pcZip,pcDirectory,CancellationToken.None);ValidatePayload(pcDirectory);
    progress.Report(new SetupProgress{Message="가상 모니터 도구를 준비합니다.",Percent=25});
    string driverZip=ExtractResource("TabletBridge.VdcArchive",Path.Combine(temporary,"VDD.Control.25.7.23.zip"),"A701F2272E9FCF382849B24F913C6DD07597B3B1116525F2E90182F019609154");

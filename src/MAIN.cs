@@ -53,7 +53,7 @@ if (extended && ControlsVirtualDevice)
 {
 // Attaching runs on the thread pool, so the session may have ended by the time it returns; the
 // recheck below disposes the new lease instead of keeping it.
-lease = await Task.Run(() => DisplayControl.AttachVirtual());
+lease = await Task.Run(() => DisplayControl.Acquire());
 if (closing || server != expected || !expected.HasAuthenticatedViewer)
 {
 if (lease != null) lease.Dispose();
@@ -92,14 +92,15 @@ for (int attempt = 0; attempt < 30; attempt++)
 if (closing || server != expected || !expected.HasAuthenticatedViewer) return;
 var eligibleDisplays = DisplayTopology.Eligible(DisplayTopology.GetDisplays(), extended);
 // In extended mode only the fixed tablet monitor device matches; otherwise the saved id may match
-// the id, monitor key or device name; with no saved id, the first reliable display wins.
+// the stable id, monitor name or device name; with no saved id, the first display that is not
+// mirrored wins.
 tablet = eligibleDisplays.FirstOrDefault(choice => extended
 ? choice.Device.Equals(DisplayTopology.PcTabletMonitorDevice, StringComparison.OrdinalIgnoreCase)
 : selectedDisplayId.Length != 0
-? choice.Id.Equals(selectedDisplayId, StringComparison.OrdinalIgnoreCase) ||
-choice.MonitorKey.Equals(selectedDisplayId, StringComparison.OrdinalIgnoreCase) ||
+? choice.StableId.Equals(selectedDisplayId, StringComparison.OrdinalIgnoreCase) ||
+choice.Name.Equals(selectedDisplayId, StringComparison.OrdinalIgnoreCase) ||
 choice.Device.Equals(selectedDisplayId, StringComparison.OrdinalIgnoreCase)
-: choice.Reliable);
+: !choice.Mirrored);
 if (tablet != null) break;
 await Task.Delay(150);
 }

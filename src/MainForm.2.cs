@@ -131,7 +131,7 @@ namespace TabletBridge
         /// Style overwrites the height with Px(40) and the margin with (5,8,0,0), so the margin is
         /// set again afterwards. The height stays at Px(40) and the width at Px(340).
         /// </summary>
-        private Button Action(string text, EventHandler handler, bool primary)
+        private Button Action(string text, EventHandler handler, bool primary = false)
         {
             Button b = new Button { Text = text, AutoSize = false, Width = Px(340), Height = Px(41), Margin=new Padding(0,1,0,13) };
             Style(b, primary);
@@ -372,32 +372,6 @@ namespace TabletBridge
             actionButton.Enabled = licenseAccepted && !busy;
             actionButton.BackColor = actionButton.Enabled ? WizardTheme.Accent : WizardTheme.Line;
             actionButton.ForeColor = actionButton.Enabled ? Color.White : WizardTheme.Muted;
-        }
-
-        /// <summary>
-        /// The busy flag blocks overlapping runs. The finally block always clears it and
-        /// re-evaluates the button, even on the early returns inside the try.
-        /// </summary>
-        private async Task PrepareAdbAsync()
-        {
-            if (busy) return;
-            busy = true;
-            try
-            {
-                if (!licenseAccepted) { ShowNotice("Android SDK 약관에 동의해야 연결 도구를 준비합니다.", true); return; }
-                ShowNotice("연결 도구를 준비하는 중이에요…", false);
-                try { await ToolManager.EnsureAsync(p => ShowNotice(p, false), licenseAccepted); }
-                catch (ToolInstallationDeclined ex)
-                {
-                    ShowNotice("연결 도구를 내려받지 않았어요. 다시 준비하기를 누르면 안내를 이어갑니다.", false);
-                    await Task.Delay(50);
-                    using (AdbInstallDecisionForm decision = new AdbInstallDecisionForm(ex.Message)) decision.ShowDialog(this);
-                    return;
-                }
-                ShowNotice("연결 도구가 준비되었어요.", false);
-            }
-            catch (Exception ex) { ShowNotice(ToolManager.Message(ex, "준비"), true); }
-            finally { busy = false; UpdateConsent(); }
         }
 
         private void BuildAttach()

@@ -113,10 +113,10 @@ namespace TabletBridge
             ApplyEvidence(); Status(); }
 
         /// <summary>
-        /// Runs DisplayControl.Prepare through RunBusyStepAsync with a progress message. Callers
-        /// call RenderStep once it finishes.
+        /// Prepares the display control through PrepareDisplayControlAsync. Callers call
+        /// RenderStep once it finishes.
         /// </summary>
-        Task PrepareDisplayAsync() => RunBusyStepAsync("가상 화면과 Windows 연결을 준비하는 중", delegate { DisplayControl.Prepare(); });
+        Task PrepareDisplayAsync() => PrepareDisplayControlAsync();
         /// <summary>
         /// Has three layouts: USB shows the browser and code steps. A network connection with no
         /// server sends the user back to preparation. A network connection with a server shows the
@@ -180,7 +180,7 @@ namespace TabletBridge
                 TextBlock(extended ? "PC에서 창을 선택한 뒤\nWindows + Shift + ← / →를 눌러\n태블릿 화면 쪽으로 옮겨보세요." : "PC에서 앱을 열거나 화면을 움직여보세요.\n태블릿에서도 같은 화면을 볼 수 있습니다.", 12f, false);
                 TextBlock("PC 창은 연결 후 트레이에서 계속 실행됩니다.\n트레이 아이콘을 두 번 누르면 다시 열립니다.", 10f, false);
                 // Saving a quick profile is offered only for non-USB connections.
-                Action("PC와 태블릿 연결 종료", delegate { EndCurrentSession(); }); Action("화질 · 터치 · 빠른 연결 설정", delegate { ShowStreamOptions(); }); if (flow.Kind != ConnectionKind.Usb) Action("이 화면 설정 기억하기", delegate { SaveQuickProfile(); ShowNotice("저장된 태블릿 앱에서 코드 없이 다시 연결할 수 있습니다.", false); });
+                Action("PC와 태블릿 연결 종료", delegate { EndCurrentSession(); }); Action("화질 · 터치 · 빠른 연결 설정", delegate { OpenDpiSettings(); }); if (flow.Kind != ConnectionKind.Usb) Action("이 화면 설정 기억하기", delegate { SaveQuickProfile(); ShowNotice("저장된 태블릿 앱에서 코드 없이 다시 연결할 수 있습니다.", false); });
             } Status(); }
         /// <summary>
         /// Joins adapter id and address. Null gives an empty string, so losing a selection also

@@ -25,9 +25,9 @@ namespace TabletBridge
             await FirewallSetup.ConfigureAsync(true, selectedNetwork, NetworkAccess.Peer(allowedPeer));
         }
 
-        private async void Run()
+        private async Task ConfigureNetworkAccessAsync()
         {
-            await RunOperation(ElevateFirewallAsync, false);
+            await RunOperation(ConfirmConnectionPermissionAsync, false);
             // The operation may end while the form is shutting down, so the UI is only refreshed
             // if closing is still false.
             if (!closing)
@@ -148,7 +148,7 @@ namespace TabletBridge
             }
             // A Pair request keeps a running server when the flow has reached Stream or later. Any
             // other non-Prepare request stops the server first.
-            if (target == FlowStep.Pair && server != null && flow.Step >= FlowStep.Stream)
+            if (target == FlowStep.Pair && server != null && flow.Step >= FlowStep.Pair)
             {
                 RenderStep();
                 return;

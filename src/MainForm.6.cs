@@ -89,7 +89,7 @@ namespace TabletBridge
             if (!flow.GoNext()) return;
             ApplyEvidence();
             RenderStep();
-            if (liveChecks && (flow.Step == FlowStep.Attach || flow.Step == FlowStep.Authorize)) await PollAsync();
+            if (liveChecks && (flow.Step == FlowStep.Attach || flow.Step == FlowStep.Authorize)) await Poll();
         }
         private async Task BeginPairAsync(bool keepViewerClosed, bool? savedAllowTouch)
         {
@@ -157,8 +157,8 @@ namespace TabletBridge
         }
         private async Task RunReportedAsync(Func<IProgress<SetupProgress>,Task> action)
         {
-            // The Progress instance is created on the UI thread, so ApplyProgress runs there.
-            await action(new Progress<SetupProgress>(ApplyProgress));
+            // The Progress instance is created on the UI thread, so OperationProgressed runs there.
+            await action(new Progress<SetupProgress>(OperationProgressed));
         }
         private async Task RunOperation(Func<IProgress<SetupProgress>,CancellationToken,Task> action,bool cancellable)
         {
@@ -171,7 +171,7 @@ namespace TabletBridge
             notice = ""; progress.Visible = true; progress.Style = ProgressBarStyle.Marquee; cancel.Visible = cancellable; content.Enabled = false;
             footerHint.ForeColor = WizardTheme.Muted;
             footerHint.Text = "준비 중입니다…"; UpdateNavigation();
-            Progress<SetupProgress> report = new Progress<SetupProgress>(ApplyProgress);
+            Progress<SetupProgress> report = new Progress<SetupProgress>(OperationProgressed);
             try { await action(report, operation.Token); if (!closing) ShowNotice("준비가 끝났습니다.", false); }
             catch(OperationCanceledException) { if (!closing) ShowNotice("준비를 취소했어요. 다시 시도할 수 있습니다.", false); }
             catch (Exception ex) { if (!closing) { lastOperationError = ex.Message; errorDetailsLink.Visible = true; ShowNotice("설정을 완료하지 못했어요. 아래 오류 내용 · 처리 방법 보기를 눌러주세요.", true); } }
@@ -191,13 +191,13 @@ namespace TabletBridge
                 if (adb.Target != null)
                 {
                     report.Report(new SetupProgress{Message="태블릿에 중지 표시를 보내는 중입니다…",Percent=-1});
-                    await adb.ShowUnavailableAsync();
+                    await adb.DisconnectAsync();
                 }
                 report.Report(new SetupProgress{Message="전송을 중지하는 중입니다…",Percent=-1});
                 if (server != null) server.Dispose();
                 // The transport and flow are replaced with fresh instances, so the wizard starts
-                // over from a new SetupFlow in the same mode.
-                server=null; pairAddress=""; adb=new AdbTransport(); flow = new SetupFlow(flowMode); ApplyEvidence();
+                // over from a new ConnectionFlow.
+                server=null; pairAddress=""; adb=new AdbBridge(); flow = new ConnectionFlow(); ApplyEvidence();
             }, false);
         }
     }

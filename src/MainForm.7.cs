@@ -27,7 +27,7 @@ namespace TabletBridge
         async Task Poll()
         {
             int gen;
-            if (polling || closing || busy || flow.Step == FlowStep.Start) return;
+            if (polling || closing || busy || flow.Step == FlowStep.Method) return;
             if (TryApplyApplicationUpdate()) return;
             polling = true;
             // Snapshot the generation so that a probe or scan finishing after discovery was
@@ -50,7 +50,7 @@ namespace TabletBridge
                     await TryQuickConnectAsync();
                     return;
                 }
-                else if (flow.Kind == ConnectionKind.None && flow.Step >= FlowStep.StartServer)
+                else if (flow.Kind == ConnectionKind.Usb && flow.Step >= FlowStep.Attach)
                 {
                     UsbDeviceStatus usb = await DeviceDiscovery.ProbeAsync(lifetime.Token);
                     if (closing || gen != discoveryGeneration) return;
@@ -65,7 +65,7 @@ namespace TabletBridge
                         return;
                     }
                 }
-                else if (flow.Kind != ConnectionKind.None && (++networkTick) % 3 == 1)
+                else if (flow.Kind != ConnectionKind.Usb && (++networkTick) % 3 == 1)
                 {
                     NetworkChoice[] found = await Task.Run(() => NetworkDiscovery.GetChoices());
                     if (closing || gen != discoveryGeneration) return;
@@ -107,7 +107,7 @@ namespace TabletBridge
                     {
                         sameWifiConfirmed = false;
                         flow.DeviceReady = false;
-                        if (flow.Step >= FlowStep.StartServer)
+                        if (flow.Step >= FlowStep.Attach)
                         {
                             // Once the server phase was reached, the flow is replayed from scratch
                             // with the same kind: reset, select, one step, refresh evidence, and
@@ -171,7 +171,7 @@ namespace TabletBridge
             fpsResolution.Controls.Add(fps);
             fpsResolution.Controls.Add(Info("표시 해상도"));
             var size = Combo(0, 76, 712, new object[] { 1024, 1280, 1440, 1600, 1920 },
-                capture.MaxWidth, c => Text((int)c + " px", 47));
+                capture.MaxWidth, c => DpiText((int)c + " px", 47));
             fpsResolution.Controls.Add(size);
             card.Controls.Add(fpsResolution);
             card.Controls.Add(Info("화질", 24, 244));

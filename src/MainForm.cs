@@ -42,9 +42,9 @@ namespace TabletBridge {
         long lastAutoTraySession;
         string selectedDisplayId="";
         TableLayoutPanel mainPage,displayColumns;
-        readonly ConnectionFlow flow=new ConnectionFlow();
+        ConnectionFlow flow=new ConnectionFlow();
         readonly CaptureEngine capture=new CaptureEngine();
-        readonly AdbBridge adb=new AdbBridge();
+        AdbBridge adb=new AdbBridge();
         readonly CancellationTokenSource lifetime=new CancellationTokenSource();
         readonly Timer clock=new Timer();
         readonly StepRail rail=new StepRail();
@@ -120,9 +120,8 @@ namespace TabletBridge {
             flow.SelectKind(ConnectionKind.Wifi);flow.GoNext();
             Branding.Apply(this);Text="TabletBridge 0.4.13";DpiFonts.Use(this,11,FontStyle.Regular,null);ForeColor=WizardTheme.Ink;BackColor=WizardTheme.Background;
             ClientSize=new Size(1040,780);FormBorderStyle=FormBorderStyle.FixedSingle;MaximizeBox=false;StartPosition=FormStartPosition.CenterScreen;
-            // A rail click only moves when GoToAsync accepts the step under the CanLeave guard;
-            // only then is capture restarted for the connection and the step re-rendered.
-            rail.StepRequested+=async step=>{if(!await flow.GoToAsync(step,CanLeave))return;await RestartCaptureForConnection();RenderStep();};rail.Width=242;rail.Dock=DockStyle.Left;rail.Name="stepRail";Controls.Add(rail);
+            // A rail click goes through GoToStageAsync, which applies the same guards as the footer.
+            rail.StepRequested+=async step=>await GoToStageAsync(step);rail.Width=242;rail.Dock=DockStyle.Left;rail.Name="stepRail";Controls.Add(rail);
             var page=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=3,Padding=new Padding(30,24,30,22)};
             mainPage=page;
             // Rows are a fixed 117 px header, a filling card and a fixed 106 px footer.
@@ -152,7 +151,7 @@ namespace TabletBridge {
             footerHint.Dock=DockStyle.Fill;footerHint.AutoEllipsis=true;footerHint.ForeColor=WizardTheme.Muted;footerHint.Name="wizardHint";footer.Controls.Add(footerHint,0,0);footer.SetColumnSpan(footerHint,4);
             progress.Dock=DockStyle.Fill;progress.Visible=false;footer.Controls.Add(progress,0,1);footer.SetColumnSpan(progress,4);
             back.Text="← 이전";back.Name="previousStep";Style(back,false);back.Dock=DockStyle.Fill;back.Click+=(s,e)=>GoBack();
-            next.Name="nextStep";Style(next,true);next.Dock=DockStyle.Fill;next.Click+=async(s,e)=>await NextAsync();
+            next.Name="nextStep";Style(next,true);next.Dock=DockStyle.Fill;next.Click+=async(s,e)=>await Next();
             // Cancel only signals the current operation's token; it does nothing when no operation
             // is running.
             cancel.Text="준비 취소";cancel.Visible=false;Style(cancel,false);cancel.Dock=DockStyle.Fill;cancel.Click+=(s,e)=>{if(operation!=null)operation.Cancel();};
@@ -162,8 +161,9 @@ namespace TabletBridge {
             // message loop. The generation is captured before polling. For example, if
             // discoveryGeneration moves from 4 to 5 during the awaits, 4 != 5 and the results are
             // dropped, as they are when the form is closing or busy.
-            clock.Interval=1500;clock.Tick+=async(s,e)=>{if(closing||busy||polling)return;polling=true;int generation=discoveryGeneration;var usb=await Task.Run(()=>adb.Status());var nets=await Task.Run(()=>NetworkCatalog.Available());if(!closing&&!busy&&generation==discoveryGeneration){currentUsb=usb;networks=nets;if(rail.Current==3)RenderStep();}polling=false;};
-            if(liveChecks)clock.Start();
+            clock.Interval=1500;clock.Tick+=async(s,e)=>await Poll();
+            // Live checks start the poll clock now and the update clock once the form loads.
+            if(liveChecks){clock.Start();Load+=MainForm_Load;}
             // SystemEvents is static, so this handler is removed on FormClosed; otherwise the
             // event would keep the closed form reachable.
             SystemEvents.DisplaySettingsChanged+=ScreensChanged;
@@ -177,10 +177,9 @@ namespace TabletBridge {
             tray.ContextMenuStrip=menu;menu.Opening+=(s,e)=>DpiMenus.Prepare(menu);tray.DoubleClick+=(s,e)=>RestoreWindow();
             // A close request made before Shown skips all startup work.
             Shown+=async(s,e)=>{if(closeRequested)return;var command=Bridge.TvCommand.Current();
-                // With saved tablets, the form connects to them instead of showing the wizard; the
-                // second argument is true only for an UpdateCheck command, and a ConnectSaved
-                // command also calls ReplaceQuickDesktop.
-                if(remembered.Load()){lastAutoTraySession=remembered.LastUsedUtc;await ConnectSavedAsync(false,command.Kind=="UpdateCheck");if(command.Kind=="ConnectSaved")ReplaceQuickDesktop();return;}
+                // With saved tablets, the form connects to them instead of showing the wizard; a
+                // ConnectSaved command also calls ReplaceQuickDesktop.
+                if(remembered.Load()){lastAutoTraySession=remembered.LastUsedUtc;await TryQuickConnectAsync();if(command.Kind=="ConnectSaved")ReplaceQuickDesktop();return;}
                 // Without saved tablets, Repair starts guided repair and an ordinary launch shows
                 // the window. An update-check-only launch stays hidden and queues a quick retry
                 // only when the status reads unavailable or waiting for a tablet.
@@ -210,51 +209,6 @@ namespace TabletBridge {
         internal void RestoreWindow() {
             if(closing||IsDisposed)return;
             Show();WindowState=FormWindowState.Normal;ShowInTaskbar=true;tray.Visible=false;QueueMainLayout();Activate();
-        }
-        async Task CheckApplicationUpdateAsync(bool manual) {
-            try {
-                // Automatic checks stop when updates are disabled, and every check stops while an
-                // installer is being launched.
-                if((!manual&&!ApplicationUpdate.Enabled)||applyingApplicationUpdate)return;
-                // The checking status is written only for manual checks or while the initial
-                // waiting status is still shown, so a routine check does not overwrite a more
-                // useful message.
-                if(manual||applicationUpdateStatus=="자동 업데이트 확인 대기")applicationUpdateStatus="업데이트 확인 중";
-                var bridgeRunning=server!=null&&server.HasAuthenticatedViewer;
-                var result=await Task.Run(()=>ApplicationUpdate.Check(ApplicationBuild.Version,bridgeRunning));
-                applicationUpdateStatus=result.Message;
-                if(result.Ready){
-                    // The prompt opens only when the installer path differs, compared
-                    // case-insensitively, so six-hourly checks that find the same installer do not
-                    // prompt again.
-                    if(!string.Equals(readyApplicationUpdate,result.InstallerPath,StringComparison.OrdinalIgnoreCase)){
-                        readyApplicationUpdate=result.InstallerPath;
-                        using(var dialog=new UpdatePromptForm(ApplicationBuild.Version,result.VersionText))dialog.ShowDialog(this);
-                    }
-                    if(manualUpdateRequested&&!TryApplyApplicationUpdate())ReportUpdateBlocker();
-                } else if(result.Available){
-                    // An available but not yet downloaded version clears any stale installer path.
-                    // Only a manual check downloads it at once; an automatic check just records
-                    // the version as being prepared.
-                    readyApplicationUpdate="";
-                    if(manual){
-                        using(var dialog=new UpdatePromptForm(ApplicationBuild.Version,result.VersionText))dialog.ShowDialog(this);
-                        applicationUpdateStatus="업데이트 다운로드 중";
-                        var local=await Task.Run(()=>ApplicationUpdate.Download(ApplicationBuild.Version,result.VersionText));
-                        applicationUpdateStatus=local.Message;
-                        if(local.Ready&&!TryApplyApplicationUpdate())ReportUpdateBlocker();
-                    } else applicationUpdateStatus=result.VersionText+" 자동 설치 준비 중";
-                }
-            } catch(Exception ex) {
-                // Failures become status text; only a manual check also shows the error in a
-                // dialog.
-                applicationUpdateStatus="확인 실패: "+ex.Message;
-                if(manual)using(var prompt=new UpdatePromptForm(ApplicationBuild.Version,"",ex.Message))prompt.ShowDialog(this);
-            } finally {
-                // Both flags are reset whatever the outcome, so the next check starts clean.
-                applyingApplicationUpdate=false;
-                manualUpdateRequested=false;
-            }
         }
         bool TryApplyApplicationUpdate(){
             // Refuses when closing or already applying, when updates are disabled and no manual

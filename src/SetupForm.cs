@@ -63,7 +63,7 @@ namespace TabletBridge
             // 744, but MinimumSize still enforces at least 650.
             ClientSize = new Size(900, Math.Min(830, Screen.PrimaryScreen.WorkingArea.Height - 24));
             MinimumSize = new Size(900, 650);
-            DpiFonts.Use(this);
+            DpiFonts.Use(this, 11);
             ForeColor = ink; BackColor = Color.FromArgb(242, 246, 251); AutoScaleMode = AutoScaleMode.None;
 
             var root = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3, Padding = new Padding(22) };

@@ -340,6 +340,11 @@ namespace TabletBridge
         private readonly object queue = new object();
         private Task tail = Task.FromResult(0);
         private string serial, executable;
+        /// <summary>
+        /// Serial of the connected tablet, or null when none is connected. Read without the lock,
+        /// which a running connect holds for up to three adb calls.
+        /// </summary>
+        public string Target { get { return serial; } }
 
         public Task<string> ConnectAsync()
         {
