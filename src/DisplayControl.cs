@@ -5,12 +5,14 @@
  * local named pipe as one UTF-8 line, and the reply line must be "OK" or "ERR <text>". Acquire
  * captures the physical layout, sends ACQUIRE, waits for the virtual target and restores the
  * layout. It returns a Lease that keeps the pipe open and pings it. Disposing the Lease sends
- * RELEASE and restores the layout again.
+ * RELEASE and restores the layout again. PrepareSelectedAsync switches Windows to extended mode for
+ * a picked display, and ApplyPreparedDisplayAsync hands a prepared virtual display to the service.
  */
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Security.Principal;
 using System.Text;
@@ -124,6 +126,54 @@ namespace TabletBridge
                 try { if (File.Exists(exe)) File.Delete(exe); if (Directory.Exists(dir) && Directory.GetFiles(dir).Length == 0) Directory.Delete(dir); }
                 catch (IOException) { }
             }
+        }
+
+        /// <summary>
+        /// Heading for the state ApplyPreparedDisplayAsync left: its message once a display was
+        /// handed to the control, or why none was. Read when Current is still false afterwards.
+        /// </summary>
+        internal static string StatusTitle { get { return statusTitle; } }
+        private static string statusTitle = "가상 화면 자동 연결이 준비되지 않았어요";
+
+        /// <summary>
+        /// Switches Windows to extended mode and looks the picked display up again by its stable
+        /// id, since Windows renumbers screens while it rearranges them. Never throws for a display
+        /// that fails to come back; the result says so instead.
+        /// </summary>
+        internal static async Task<DisplayResult> PrepareSelectedAsync(DisplayChoice choice)
+        {
+            string target = choice.Virtual ? choice.StableId : null;
+            // SetDisplayConfig can block while the screens change, so it runs on the pool.
+            int code = await Task.Run(() => DisplayTopology.Extend()).ConfigureAwait(true);
+            if (code != 0)
+                return new DisplayResult { Error = "Windows 디스플레이 설정이 확장 모드를 거부했습니다. (코드 " + code + ")", TargetDisplayId = target };
+            // Up to 20 looks 150 ms apart (about 3 s) for the screens to settle.
+            for (int i = 0; i < 20; i++)
+            {
+                DisplayChoice found = DisplayTopology.GetDisplays().FirstOrDefault(d =>
+                    string.Equals(d.StableId, choice.StableId, StringComparison.OrdinalIgnoreCase));
+                if (found != null) return new DisplayResult { Ready = true, TargetDisplayId = found.Virtual ? found.StableId : null };
+                await Task.Delay(150).ConfigureAwait(true);
+            }
+            return new DisplayResult { TargetDisplayId = target };
+        }
+
+        /// <summary>
+        /// Hands a prepared virtual display to the service so it is switched on when a tablet
+        /// connects and off when it leaves: installs or updates the service when it is not
+        /// current (InstallAsync ends with IDLE), else just sends IDLE. A display the control does
+        /// not own is left alone; StatusTitle then says why.
+        /// </summary>
+        internal static async Task ApplyPreparedDisplayAsync(string targetId, string message)
+        {
+            if (!OwnsTarget(targetId))
+            {
+                statusTitle = "선택한 화면은 자동 연결·해제를 지원하지 않아요";
+                return;
+            }
+            if (!Current) await InstallAsync().ConfigureAwait(true);
+            else await Task.Run(() => Idle()).ConfigureAwait(true);
+            statusTitle = message;
         }
 
         /// <summary>

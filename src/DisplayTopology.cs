@@ -283,6 +283,19 @@ namespace TabletBridge
             return selected;
         }
         /// <summary>
+        /// GDI device name (such as \\.\DISPLAY3) of the virtual display DisplayControl controls,
+        /// or "" when there is none or it is not switched on, since only an active display has a
+        /// screen to match.
+        /// </summary>
+        internal static string PcTabletMonitorDevice {
+            get {
+                string id = FindControlledTarget("mtt:auto");
+                DisplayChoice choice = id == null ? null : GetDisplays().FirstOrDefault(d =>
+                    string.Equals(d.StableId, id, StringComparison.OrdinalIgnoreCase));
+                return choice == null ? "" : choice.Device;
+            }
+        }
+        /// <summary>
         /// Checks all paths, so a virtual display that is currently off still counts as known.
         /// </summary>
         internal static bool IsKnownVirtual(string id) {
