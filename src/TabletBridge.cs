@@ -92,6 +92,34 @@ namespace TabletBridge
             Branding.Apply(this);
         }
 
+        /// <summary>
+        /// A fixed-size dialog with an accept and a cancel button under a page the caller adds
+        /// afterwards. Accept runs apply first and then accept, which closes the form itself;
+        /// cancel closes without either. CompleteLayout is left to OnLoad, because the page only
+        /// arrives after this constructor.
+        /// </summary>
+        public DpiDialog(Form owner, string title, string acceptText, EventHandler accept, EventHandler apply) : this()
+        {
+            Owner = owner;
+            Text = title;
+            FormBorderStyle = FormBorderStyle.FixedDialog;
+            // Sizes are 96-DPI design values, like the page's; DpiLayout scales both together. The
+            // right padding plus a button's 3-pixel margin lines the accept button up with the
+            // page's 24-pixel margin.
+            FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 72, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, Padding = new Padding(24, 12, 21, 12) };
+            Button ok = new Button { Text = acceptText, Size = new Size(130, 42), FlatStyle = FlatStyle.Flat, BackColor = WizardTheme.Accent, ForeColor = Color.White };
+            Button cancel = new Button { Text = "취소", Size = new Size(110, 42), DialogResult = DialogResult.Cancel };
+            // Handlers run in the order they were added, so apply is done before accept closes.
+            ok.Click += apply; ok.Click += accept;
+            buttons.Controls.Add(ok); buttons.Controls.Add(cancel);
+            Controls.Add(buttons);
+            AcceptButton = ok; CancelButton = cancel;
+            // The page is laid out at fixed positions, so the dialog takes its size from it and
+            // the docked button row sits right below; CompleteLayout then records that size as
+            // the design.
+            ControlAdded += (sender, e) => { if (e.Control != buttons) ClientSize = new Size(e.Control.Width, e.Control.Height + buttons.Height); };
+        }
+
         public void CompleteLayout()
         {
             // Idempotent: only the first call captures the design, so controls added after it are
