@@ -195,6 +195,8 @@ namespace TabletBridge {
             // layout.
             SizeChanged+=(s,e)=>{if(layoutReady&&WindowState==FormWindowState.Normal)Reflow();};
             ResizeEnd+=(s,e)=>QueueMainLayout();
+            // Layout passes run from the first Shown on, when the window's DPI is known.
+            Shown+=(s,e)=>{layoutReady=true;QueueMainLayout();};
             // The tray icon is hidden before disposal so it does not stay in the notification area
             // after exit.
             FormClosed+=(s,e)=>{updateClock.Dispose();tray.Visible=false;tray.Dispose();menu.Dispose();};

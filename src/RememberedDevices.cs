@@ -66,6 +66,14 @@ namespace TabletBridge
         internal RememberedDevices(string path)
         {
             file = path;
+            Read();
+        }
+        /// <summary>
+        /// Reads the file into state, leaving fresh defaults and LoadError set when it cannot be
+        /// read. Shared by the constructor and Load.
+        /// </summary>
+        void Read()
+        {
             state = new DeviceState();
             // A missing file leaves the defaults in place with LoadError null, so the first save
             // can create the file.
@@ -95,6 +103,27 @@ namespace TabletBridge
             }
         }
         public string LoadError { get; private set; }
+        /// <summary>
+        /// When the file was last written, as UTC ticks, or 0 without a file. Every session with
+        /// remembered devices saves the quick profile, so this is when they were last used. Set by
+        /// Load.
+        /// </summary>
+        public long LastUsedUtc { get; private set; }
+        /// <summary>
+        /// Reads the file again, so changes made since the constructor (by another copy of the app,
+        /// or a file that has become readable) are picked up. Returns true when devices are
+        /// remembered and the quick profile is enabled, i.e. when a saved tablet can connect.
+        /// </summary>
+        public bool Load()
+        {
+            lock (gate)
+            {
+                LoadError = null;
+                Read();
+                LastUsedUtc = File.Exists(file) ? File.GetLastWriteTimeUtc(file).Ticks : 0;
+                return state.Devices.Count > 0 && state.Profile.Enabled;
+            }
+        }
         public string ServerId { get { lock (gate) return state.ServerId; } }
         /// <summary>
         /// Returns a copy, so a caller's edits take effect only through SetProfile.
