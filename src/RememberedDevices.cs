@@ -95,9 +95,9 @@ namespace TabletBridge
             }
             catch (Exception ex)
             {
-                // InvalidDataException derives from IOException, so the validation failure above
-                // is caught here. Exception types not in this list propagate to the caller.
-                if (!(ex is IOException || ex is CryptographicException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is InvalidOperationException)) throw;
+                // InvalidDataException is not an IOException, so it is listed for the size and
+                // validation failures above. Exception types not in this list propagate to the caller.
+                if (!(ex is IOException || ex is InvalidDataException || ex is CryptographicException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is InvalidOperationException)) throw;
                 state = new DeviceState();
                 LoadError = "기존 저장 기기 파일을 읽지 못했습니다. 기존 파일은 보존했습니다.";
             }
