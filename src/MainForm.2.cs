@@ -248,7 +248,7 @@ namespace TabletBridge
             TextBlock("Wi-Fi와 USB 테더링은 같은 태블릿 앱으로 연결합니다.", 11f, false);
             // This route stops the server, clears the quick-session flags, resets the flow,
             // selects Usb and advances straight past the method step.
-            Action("USB 브라우저 연결", delegate { StopServer(false); quickSession = quickPending = false; flow.Reset(); flow.SelectKind(ConnectionKind.Usb); flow.GoNext(); RenderStep(); }, false);
+            Action("USB 브라우저 연결", delegate { StopServer(false); quickSession = quickPending = false; flow.Reset(); flow.SelectKind(ConnectionKind.Usb); flow.GoNext(); ApplyEvidence(); RenderStep(); }, false);
             TextBlock("USB 디버깅을 켜고 브라우저로 연결하는 방법입니다.", 10f, false);
             // The forget-all action appears only while a remembered profile is enabled. After
             // confirmation it stops the server, forgets all devices, unregisters startup and

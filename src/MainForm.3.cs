@@ -211,8 +211,9 @@ namespace TabletBridge
             flow.ToolsReady = usb ? AdbBridge.Find() != null : selectedNetwork != null;
             // For USB, any detected state (Ready, Unauthorized, Offline, Multiple) or the user's
             // cable checkbox counts as attached; authorisation is checked separately in
-            // PermissionReady.
-            flow.DeviceReady = usb ? cableConfirmed || currentUsb.State == UsbDeviceState.Ready || currentUsb.State == UsbDeviceState.Unauthorized || currentUsb.State == UsbDeviceState.Offline || currentUsb.State == UsbDeviceState.Multiple : selectedNetwork != null;
+            // PermissionReady. For networks, the selected network counts once the tablet is
+            // confirmed on it, the confirmation a network change clears.
+            flow.DeviceReady = usb ? cableConfirmed || currentUsb.State == UsbDeviceState.Ready || currentUsb.State == UsbDeviceState.Unauthorized || currentUsb.State == UsbDeviceState.Offline || currentUsb.State == UsbDeviceState.Multiple : selectedNetwork != null && sameWifiConfirmed;
             flow.PermissionReady = usb ? currentUsb.State == UsbDeviceState.Ready : NetworkAccess.IsReady(selectedNetwork, CheckConnectionPermission(selectedNetwork, allowedPeer));
             // Matches the selected device and also its stable id when one is stored, so a
             // different display that reuses the device name is rejected.
