@@ -3,9 +3,10 @@
  * MaxWidth pixels wide and encodes it as JPEG at Quality. Each run first tries the DXGI desktop
  * duplication of the screen; where that cannot be opened, as on systems without dxgi, the screen
  * is copied with Graphics.CopyFromScreen instead. A frame is published only when its pixels differ
- * from the last published one, under a sequence number that only grows for the life of the
- * engine, and WaitForFrame lets the server's long poll sleep until the next one. Input turns a
- * tablet tap or scroll at a fraction of the selected screen into mouse events through SendInput.
+ * from the last published one, or again when nothing has changed for two seconds, under a sequence
+ * number that only grows for the life of the engine, and WaitForFrame lets the server's long poll
+ * sleep until the next one. Input turns a tablet tap or scroll at a fraction of the selected screen
+ * into mouse events through SendInput.
  */
 using System;
 using System.Diagnostics;
@@ -242,6 +243,17 @@ namespace TabletBridge
                                     latest = new CaptureFrame { Sequence = ++sequence, Width = width, Height = height, CaptureMs = clock.Elapsed.TotalMilliseconds, PublishedAt = Stopwatch.GetTimestamp(), Bytes = jpeg };
                                     Monitor.PulseAll(gate);
                                 }
+                            }
+                        }
+                        lock (gate)
+                        {
+                            if (!Current(id)) return;
+                            // The server counts a viewer as receiving only while frames reach it,
+                            // so a still screen publishes its last frame again under a new number.
+                            if (latest != null && Stopwatch.GetTimestamp() - latest.PublishedAt >= 2 * Stopwatch.Frequency)
+                            {
+                                latest = new CaptureFrame { Sequence = ++sequence, Width = latest.Width, Height = latest.Height, CaptureMs = latest.CaptureMs, PublishedAt = Stopwatch.GetTimestamp(), Bytes = latest.Bytes };
+                                Monitor.PulseAll(gate);
                             }
                         }
                         error = "";

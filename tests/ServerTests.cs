@@ -67,10 +67,22 @@ namespace TabletBridge.Tests
                     Assert.Equal("image/jpeg", frame.Headers["Content-Type"]);
                     Assert.Equal(new byte[] { 0xFF, 0xD8 }, frame.Body.Take(2));
 
-                    // The Xvfb screen does not change, so the long poll ends with nothing new.
-                    var next = client.Send("GET", "/api/frame?after=" + frame.Headers["X-Frame-Sequence"] + "&wait=1", token: token);
-                    Assert.Equal(204, next.Status);
-                    Assert.Equal("1", next.Headers["X-Frame-Wait"]);
+                    // The Xvfb screen does not change: most long polls end with nothing new, but the
+                    // last frame comes again under a new number, so past the server's 8 seconds the
+                    // viewer still counts as receiving.
+                    long after = long.Parse(frame.Headers["X-Frame-Sequence"]);
+                    bool nothingNew = false, again = false;
+                    var clock = System.Diagnostics.Stopwatch.StartNew();
+                    while (clock.ElapsedMilliseconds < 9000)
+                    {
+                        var next = client.Send("GET", "/api/frame?after=" + after + "&wait=1", token: token);
+                        Assert.Equal("1", next.Headers["X-Frame-Wait"]);
+                        if (next.Status == 204) { nothingNew = true; continue; }
+                        Assert.Equal(200, next.Status);
+                        after = long.Parse(next.Headers["X-Frame-Sequence"]);
+                        again = true;
+                    }
+                    Assert.True(nothingNew && again);
                     // The delivered frame was recorded before this connection's next request.
                     Assert.True(server.ViewerReceiving);
                 }
