@@ -97,10 +97,12 @@ namespace TabletBridge
                     else if (current == null) vdcArgs = "desktop install";
                     else if (!string.IsNullOrEmpty(preferred)) vdcArgs = "desktop extend";
                     else vdcArgs = "desktop reset";
-                    // The modal progress dialog runs vdc.exe from the setup folder with those
-                    // arguments and the preferred id. It blocks until it closes, so
+                    // The tool is the one FindVdc found, or is prepared first when missing, as
+                    // ManageVdcForApp does. The modal progress dialog runs it from its folder with
+                    // those arguments and the preferred id. It blocks until it closes, so
                     // ApplyPreparedDisplayAsync runs only after it.
-                    new Dialogs.ProgressDialog("가상 화면과 디스플레이 준비", null, Path.GetFullPath("setup"), null, "vdc.exe", vdcArgs, preferred, false) { UninstallMode = false }.ShowDialog(this);
+                    string tool = current ?? await SetupService.PrepareVdcAsync(new Progress<SetupProgress>(OperationProgressed), lifetime.Token);
+                    new Dialogs.ProgressDialog("가상 화면과 디스플레이 준비", null, Path.GetDirectoryName(tool), null, Path.GetFileName(tool), vdcArgs, preferred, false) { UninstallMode = false }.ShowDialog(this);
                     await DisplayControl.ApplyPreparedDisplayAsync(r.TargetDisplayId, "태블릿 연결 시 추가 화면을 켜고, 연결 종료 시 꺼집니다.");
                     // The result is stored again from DisplayControl.Current after applying, so
                     // the success or failure status reflects the state after preparation.
@@ -113,8 +115,8 @@ namespace TabletBridge
             ApplyEvidence(); Status(); }
 
         /// <summary>
-        /// Prepares the display control through PrepareDisplayControlAsync. Callers call
-        /// RenderStep once it finishes.
+        /// Installs the display control through PrepareDisplayControlAsync, which refreshes the
+        /// evidence and rebuilds the step itself, keeping its notice, unless the form is closing.
         /// </summary>
         Task PrepareDisplayAsync() => PrepareDisplayControlAsync();
         /// <summary>

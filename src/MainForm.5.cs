@@ -146,7 +146,7 @@ namespace TabletBridge
                 ShowAppPreparation();
                 return;
             }
-            // A Pair request keeps a running server when the flow has reached Stream or later. Any
+            // A Pair request keeps a running server when the flow has reached Pair or later. Any
             // other non-Prepare request stops the server first.
             if (target == FlowStep.Pair && server != null && flow.Step >= FlowStep.Pair)
             {

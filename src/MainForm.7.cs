@@ -71,6 +71,8 @@ namespace TabletBridge
                     if (closing || gen != discoveryGeneration) return;
                     var selectedBefore = selectedNetwork;
                     var selectedIdentityBefore = NetworkIdentity(selectedBefore);
+                    // What the Prepare page lists: the networks of the chosen card.
+                    string listedBefore = string.Join(",", networks.Where(NetworkPreferenceFilter).Select(NetworkIdentity));
                     // A USB-network flow only offers adapters flagged UsbNetwork.
                     networks = flow.Kind != ConnectionKind.UsbNetwork ? found
                         : found.Where(n => n.UsbNetwork).ToArray();
@@ -93,8 +95,9 @@ namespace TabletBridge
                     else if (!quickPending)
                     {
                         // For a manual choice, keep the previous adapter by id and address, or
-                        // default to the first found network when nothing was chosen.
-                        selectedNetwork = selectedBefore == null ? networks.FirstOrDefault()
+                        // default to the first found network of the chosen card when nothing was
+                        // chosen.
+                        selectedNetwork = selectedBefore == null ? networks.FirstOrDefault(NetworkPreferenceFilter)
                             : NetworkDiscovery.ResolveSaved(
                                 networks, selectedBefore.AdapterId, selectedBefore.Address);
                     }
@@ -109,9 +112,10 @@ namespace TabletBridge
                         flow.DeviceReady = false;
                         if (flow.Step >= FlowStep.Attach)
                         {
-                            // Once the server phase was reached, the flow is replayed from scratch
-                            // with the same kind: reset, select, one step, refresh evidence, and
-                            // one more step if allowed. The user lands at the re-check step.
+                            // Past Prepare, the steps taken rest on the old network, so the flow is
+                            // replayed from scratch with the same kind: reset, select, one step,
+                            // refresh evidence, and one more step if allowed. The user lands at the
+                            // re-check step.
                             ConnectionKind kind = flow.Kind;
                             StopServer(false);
                             flow.Reset(); flow.SelectKind(kind); flow.GoNext();
@@ -123,6 +127,11 @@ namespace TabletBridge
                         }
                         RenderStep();
                     }
+                    // Otherwise the Prepare page is rebuilt when the scan changed its list or made
+                    // the first pick, so the list shows the network the status line speaks of.
+                    else if (flow.Step == FlowStep.Prepare && (selectedIdentityBefore != NetworkIdentity(selectedNetwork) ||
+                        listedBefore != string.Join(",", networks.Where(NetworkPreferenceFilter).Select(NetworkIdentity))))
+                        RenderKeepingNotice();
                 }
                 if (closing) return;
                 // Refreshes flow readiness from current state before the display and pairing
@@ -156,8 +165,8 @@ namespace TabletBridge
 
         void OpenDpiSettings()
         {
-            // Declared first so the link handler and the apply callback can capture it. It is
-            // assigned before ShowDialog, so neither can run while it is still null.
+            // Declared first so the link and button handlers and the apply callback can capture
+            // it. It is assigned before ShowDialog, so none can run while it is still null.
             DpiDialog form = null;
 
             TabColor.ApplyCaption(Handle);
@@ -237,6 +246,9 @@ namespace TabletBridge
             {
                 Text = "다른 설정 모두 보기", Tag = BtnBlue, Location = new Point(24, 534), Size = new Size(CardWidth - 48, 66)
             };
+            // Closes this dialog without applying it; the setup dialog opens once it is gone.
+            bool showSetup = false;
+            cta.Click += delegate { showSetup = true; form.Close(); };
             root.Controls.Add(BottomAction(cta, 532, 66));
             // Apply writes fps, width and quality into capture. Touch input is applied only to a
             // running server. The startup option is stored only when the quick profile is enabled:
@@ -258,6 +270,7 @@ namespace TabletBridge
             }, (s, e) => { ApplicationUpdate.Enabled = autoUpdate.Checked; });
             form.Controls.Add(root);
             form.ShowDialog(this);
+            if (showSetup) StartGuidedRepair();
         }
 
         async Task TryQuickConnectAsync()

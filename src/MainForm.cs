@@ -2,8 +2,8 @@
  * Runs the wizard window. The constructor builds a fixed-size layout: a step rail on the left,
  * then a header, a two-column card for step content and an illustration, and a footer with hint,
  * progress and navigation controls. It then wires the polling clock, the tray menu, startup
- * handlers and the update timer. A 1.5-second clock polls USB and network state off the UI thread
- * and re-renders only while step 3 is shown. Update checks store status text and a downloaded
+ * handlers and the update timer. A 1.5-second clock runs Poll (MainForm.7.cs), which probes USB or
+ * rescans networks and moves the flow on. Update checks store status text and a downloaded
  * installer path in shared fields, and TryApplyApplicationUpdate later launches that installer and
  * closes the form. When saved tablets load on Shown, the form connects to them instead of showing
  * the wizard.
@@ -120,7 +120,8 @@ namespace TabletBridge {
             flow.SelectKind(ConnectionKind.Wifi);flow.GoNext();
             Branding.Apply(this);Text="TabletBridge 0.4.13";DpiFonts.Use(this,11,FontStyle.Regular,null);ForeColor=WizardTheme.Ink;BackColor=WizardTheme.Background;
             ClientSize=new Size(1040,780);FormBorderStyle=FormBorderStyle.FixedSingle;MaximizeBox=false;StartPosition=FormStartPosition.CenterScreen;
-            // A rail click goes through GoToStageAsync, which applies the same guards as the footer.
+            // A rail click goes through GoToStageAsync: refused while busy, it shows any step, and
+            // pairing starts only when the Display step can advance.
             rail.StepRequested+=async step=>await GoToStageAsync(step);rail.Width=242;rail.Dock=DockStyle.Left;rail.Name="stepRail";Controls.Add(rail);
             var page=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=3,Padding=new Padding(30,24,30,22)};
             mainPage=page;

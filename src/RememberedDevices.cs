@@ -1,9 +1,9 @@
 /*
  * Keeps paired devices and the quick-start profile in one JSON document, encrypted with DPAPI for
- * the current Windows user and read once in the constructor. Every later read and change goes
- * through a lock. Each change rewrites the whole file. If an existing file cannot be read, the
- * object starts empty, records LoadError, and refuses every save so that the unreadable file is
- * left untouched.
+ * the current Windows user and read in the constructor and again by Load. Every later read and
+ * change goes through a lock. Each change rewrites the whole file. If an existing file cannot be
+ * read, the object starts empty, records LoadError, and refuses every save so that the unreadable
+ * file is left untouched.
  */
 using System;
 using System.Collections.Generic;
