@@ -127,7 +127,7 @@ namespace TabletBridge
         void BuildPair() {
             if (flow.Kind == ConnectionKind.Usb) {
                 Head("이제 태블릿에서 화면을 여세요", "태블릿에서 아래 순서대로 진행하면 연결됩니다.", "cable", "태블릿에서 코드 입력"); TextBlock("1  태블릿에 열린 브라우저를 확인하세요.", 12f, true); TextBlock("자동으로 열리지 않았다면 아래 버튼을 누르세요.", 9f, false);
-                Action("태블릿 브라우저 다시 열기", delegate { Open(pairAddress); });
+                Action("태블릿 브라우저 다시 열기", delegate { OpenTablet(); });
             } else {
                 if (server == null) {
                     Head("태블릿 앱 연결", "PC 준비를 완료하면 태블릿 앱에서 이 PC를 찾을 수 있습니다.", "network", "태블릿 앱 연결");
@@ -232,9 +232,10 @@ namespace TabletBridge
         /// one message applies.
         /// </summary>
         void UpdatePageStatus() {
-            // A dormant session from the Pair step onwards overrides every step message, and a
-            // display close error takes priority over the waiting text.
-            if (server != null && sessionDisplayDormant && flow.Step >= FlowStep.Pair) {
+            // A dormant app-route session from the Pair step onwards overrides every step message,
+            // and a display close error takes priority over the waiting text. The USB route starts
+            // dormant too, but waits for its code, so its pages keep their own status.
+            if (server != null && sessionDisplayDormant && flow.Kind != ConnectionKind.Usb && flow.Step >= FlowStep.Pair) {
                 if (sessionDisplayCloseError.Length > 0) SetStatus("PC 추가 화면 정리를 확인하세요", sessionDisplayCloseError, false, true);
                 else SetStatus(sessionEndedExplicitly ? "PC·태블릿 연결 종료 완료" : "태블릿 앱 연결 대기", "PC의 추가 화면은 꺼져 있습니다. 태블릿 앱에서 PC에 연결을 누르면 다시 켜집니다.", true, false);
                 return;

@@ -157,8 +157,9 @@ namespace TabletBridge
         }
         private async Task RunReportedAsync(Func<IProgress<SetupProgress>,Task> action)
         {
-            // The Progress instance is created on the UI thread, so OperationProgressed runs there.
-            await action(new Progress<SetupProgress>(OperationProgressed));
+            // The Progress instance is created on the UI thread, so its reports run there. This
+            // work does not hold busy, where OperationProgressed acts, so they become notices.
+            await action(new Progress<SetupProgress>(p => ShowNotice(p.Message, false)));
         }
         private async Task RunOperation(Func<IProgress<SetupProgress>,CancellationToken,Task> action,bool cancellable)
         {
@@ -187,10 +188,15 @@ namespace TabletBridge
             if (busy || server == null) return;
             await RunOperation(async delegate(IProgress<SetupProgress> report, CancellationToken token)
             {
-                // The stop notice is sent to the tablet before the server is disposed.
+                // The stop notice reaches the tablet before the reverse is removed and the server
+                // disposed: a session ended on purpose answers the viewer's next request with 410,
+                // which shows its ended page. The wait is short, as a viewer that has gone asks
+                // no more.
                 if (adb.Target != null)
                 {
                     report.Report(new SetupProgress{Message="태블릿에 중지 표시를 보내는 중입니다…",Percent=-1});
+                    BridgeServer ending = server;
+                    if (ending.HasAuthenticatedViewer && ending.EndViewerSession(true)) await Task.Run(() => ending.WaitForSessionEndDelivery(2000));
                     await adb.DisconnectAsync();
                 }
                 report.Report(new SetupProgress{Message="전송을 중지하는 중입니다…",Percent=-1});

@@ -85,8 +85,8 @@ namespace TabletBridge
             if (server == null || busy) return;
             if (flow.Kind == ConnectionKind.Usb)
             {
-                // Disconnect only disposes the server, so capture and the display are released
-                // here first.
+                // Disconnect ends the viewer session and disposes the server; capture and the
+                // display are released here first.
                 SuspendSessionDisplay(true);
                 await Disconnect();
                 if (!closing) { RenderStep(); ShowNotice("PC·태블릿 연결을 종료했습니다.", false); }
@@ -122,6 +122,10 @@ namespace TabletBridge
                     BeginInvoke(new MethodInvoker(delegate
                     {
                         if (closing || !ReferenceEquals(server, nextServer)) return;
+                        // The USB route pairs again with the new code, so its code page comes
+                        // back, unless the PC is ending it: Disconnect holds busy and restarts
+                        // the wizard itself.
+                        if (flow.Kind == ConnectionKind.Usb && !busy) { flow.View(FlowStep.Pair); flow.HasSession = false; }
                         SuspendSessionDisplay(intentional);
                     }));
                 }

@@ -128,6 +128,11 @@
     while (id === session) {
       try {
         var response = await authorized('/api/status');
+        // The PC's stop notice (410) may reach this request first, and the PC goes away after it.
+        if (response.status === 410) {
+          if (id === session) ended(await readError(response, 'PC에서 연결을 종료했습니다.'));
+          return;
+        }
         if (response.status === 200) {
           var data = await response.json();
           allowTouch = !!data.allowTouch;
