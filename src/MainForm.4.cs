@@ -1,10 +1,10 @@
 /*
  * Handles the form's load, resize and DPI events, the tool-setup operation, the application's own
  * update check, progress display and small filters for the network and display lists. Loading
- * starts the update clock and an automatic update check. A manual check follows the same path but reports
- * its outcome in message boxes. Setup runs through RunOperation, whose progress reports reach
- * OperationProgressed. The closing flag and the lifetime token stop work from touching the form
- * once shutdown begins.
+ * starts the update clock and an automatic update check. A manual check follows the same path but
+ * reports its outcome in message boxes. Setup runs through RunOperation, whose progress reports
+ * reach OperationProgressed. The closing flag and the lifetime token stop work from touching the
+ * form once shutdown begins.
  */
 using System;
 using System.IO.Compression;
