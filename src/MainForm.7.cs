@@ -33,15 +33,15 @@ namespace TabletBridge
             // Snapshot the generation so that a probe or scan finishing after discovery was
             // restarted is discarded at the checks after each await.
             gen = discoveryGeneration;
-            if (server != null)
-            {
-                // Runs on every poll before any branch, so an abandoned viewer expires and a
-                // failed display lease ends the session even while quick connect is retrying.
-                server.ExpireAbandonedViewer(DateTime.UtcNow);
-                if (displayLease != null && displayLease.Failed) server.EndViewerSession(false, null);
-            }
             try
             {
+                if (server != null)
+                {
+                    // Runs on every poll before any branch, so an abandoned viewer expires and a
+                    // failed display lease ends the session even while quick connect is retrying.
+                    server.ExpireAbandonedViewer(DateTime.UtcNow);
+                    if (displayLease != null && displayLease.Failed) server.EndViewerSession(false, null);
+                }
                 // The counter only increments when the first two conditions hold, because &&
                 // short-circuits, so a pending quick connect is retried on its 3rd, 6th, 9th…
                 // eligible poll.
@@ -269,7 +269,7 @@ namespace TabletBridge
                 form.Close();
             }, (s, e) => { ApplicationUpdate.Enabled = autoUpdate.Checked; });
             form.Controls.Add(root);
-            form.ShowDialog(this);
+            using (form) form.ShowDialog(this);
             if (showSetup) StartGuidedRepair();
         }
 
