@@ -74,16 +74,17 @@ namespace TabletBridge
                         if (!done) SetStatus("가상 화면 준비를 완료하지 못했어요", "Windows 권한 또는 인터넷 상태를 확인한 뒤 다시 시도해 주세요.", false, true);
                     } catch (Exception e) { SetStatus("가상 화면을 준비하지 못했어요", e.Message, false, true); }
                     finally { if (b == null || !b.IsDisposed) SetBusy(false); } RenderStep(); }, true); } }
-            // Offline preparation uses the first display that is eligible for the current mode. If
-            // there is none it returns before setting busy, and no rebuild happens.
-            Action("설치 ZIP에서 준비 · 인터넷 없이", async delegate { var choice = DisplayTopology.Eligible(DisplayTopology.GetDisplays(), extended).FirstOrDefault(); if (choice == null) { SetStatus("연결할 화면을 먼저 선택하세요", "태블릿으로 보낼 화면을 고른 뒤 다시 시도하세요.", false, true); return; } SetBusy(true); SetStatus("설치 ZIP에서 준비하고 있어요", "연결에 쓸 도구를 이미 선택한 ZIP에서 가져옵니다. 인터넷에는 접속하지 않습니다.", false, false);
+            // Offline preparation uses the selected display, or the first one eligible for the
+            // current mode when none is selected. If there is none it returns before setting busy,
+            // and no rebuild happens.
+            Action("설치 ZIP에서 준비 · 인터넷 없이", async delegate { var eligible = DisplayTopology.Eligible(DisplayTopology.GetDisplays(), extended); var choice = eligible.FirstOrDefault(d => d.Device == selectedScreen) ?? eligible.FirstOrDefault(); if (choice == null) { SetStatus("연결할 화면을 먼저 선택하세요", "태블릿으로 보낼 화면을 고른 뒤 다시 시도하세요.", false, true); return; } SetBusy(true); SetStatus("설치 ZIP에서 준비하고 있어요", "연결에 쓸 도구를 이미 선택한 ZIP에서 가져옵니다. 인터넷에는 접속하지 않습니다.", false, false);
                 try { bool done = SetupService.PreparePackagedToolsForApp(this, choice.Device, extended);
                     if (!done) SetStatus("설치 ZIP에서 준비하지 못했어요", "일치하는 Setup.exe, ZIP과 .parts 파일을 모두 같은 폴더에 두고 다시 시도하세요.", false, true);
                 } catch (Exception ex) { SetStatus("설치 ZIP에서 준비하지 못했어요", ex.Message, false, true); }
                 finally { SetBusy(false); } RenderStep(); }, false);
-            // When there is no eligible display this returns early, which skips both the busy
-            // state and RenderStep.
-            Action("Windows 확장 모드로 전환 · 다시 찾기", async delegate { var choice = DisplayTopology.Eligible(DisplayTopology.GetDisplays(), extended).FirstOrDefault(); if (choice == null) { SetStatus("준비할 화면을 먼저 선택하세요", "Windows 디스플레이 설정을 연 뒤 다시 시도해 주세요.", false, true); return; }
+            // This also prepares the selected display, or the first eligible one. When there is no
+            // eligible display this returns early, which skips both the busy state and RenderStep.
+            Action("Windows 확장 모드로 전환 · 다시 찾기", async delegate { var eligible = DisplayTopology.Eligible(DisplayTopology.GetDisplays(), extended); var choice = eligible.FirstOrDefault(d => d.Device == selectedScreen) ?? eligible.FirstOrDefault(); if (choice == null) { SetStatus("준비할 화면을 먼저 선택하세요", "Windows 디스플레이 설정을 연 뒤 다시 시도해 주세요.", false, true); return; }
                 SetBusy(true); SetStatus("Windows 확장 모드로 전환하고 있어요", "선택한 화면과 가상 화면 준비를 한 곳에서 처리합니다. Windows 권한을 허용해 주세요.", false, false);
                 // A result that is not Ready returns from inside try. The finally block still
                 // clears busy, but the RenderStep after the block is skipped.
