@@ -351,7 +351,7 @@ namespace TabletBridge
         /// Identity sent to native clients and to discovery, which reads it through a delegate; a
         /// new object is built on each read.
         /// </summary>
-        public object NativeInfo { get { return new { identity = Remembered.ServerId, name = Environment.MachineName, fingerprint = Fingerprint, address = nativeAddress, port = SecurePort }; } }
+        public object NativeInfo { get { return new { identity = Remembered.ServerId, name = Environment.MachineName, fingerprint = Fingerprint, address = nativeAddress, port = tlsPort }; } }
         public string PairCode { get { lock (gate) return pairCode; } }
         public string Fingerprint { get { lock (gate) return fingerprint; } }
         public bool AllowInput { get { return allowInput; } set { allowInput = value; } }
