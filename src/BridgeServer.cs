@@ -136,7 +136,7 @@ namespace TabletBridge
             if (request.Method != "POST") { Json(stream, 405, new { error = "올바른 연결 요청을 사용하세요." }, keep); return true; }
             Dictionary<string, object> data;
             try { data = ParseJson(request.Body); } catch (ArgumentException) { Json(stream, 400, new { error = "잘못된 앱 연결 요청입니다." }, keep); return true; }
-            AppConnectionPrompt prompt = null;
+            AppConnectionPrompt prompt = null; string revoked = null;
             lock (gate)
             {
                 ExpireSession();
@@ -178,16 +178,18 @@ namespace TabletBridge
                 else
                 {
                     // Cancel returns null for an unknown request, or else the token it had issued;
-                    // when that token is the live one, the viewer session is dropped as well.
+                    // when that token is the live one, the viewer session is ended as well, after
+                    // the lock, so ViewerSessionEnded lets the PC suspend its display.
                     var oldToken = appEnrollment.Cancel(Text(data, "request"), Text(data, "claim"));
                     if (oldToken == null) Json(stream, 401, new { error = "유효하지 않은 취소 요청입니다." }, keep);
                     else
                     {
-                        if (oldToken.Length > 0 && FixedEquals(oldToken, token)) { token = ""; activeClientName = ""; activeDeviceId = ""; lastFrameSentUtc = DateTime.MinValue; }
+                        if (oldToken.Length > 0 && FixedEquals(oldToken, token)) revoked = oldToken;
                         Json(stream, 200, new { state = "cancelled" }, keep);
                     }
                 }
             }
+            if (revoked != null) EndViewerSession(false, revoked);
             // Read into a local so the event can be detached between the check and the call.
             var callback = AppConnectionRequested;
             if (prompt != null && callback != null) callback(prompt);

@@ -119,9 +119,13 @@ namespace TabletBridge.Tests
                 var claim = new { request = second["request"], claim = second["claim"] };
                 Assert.True(server.ResolveAppConnection(second["request"], true));
                 string token = client.Json("/api/app-connect/status", claim)["token"];
+                bool ended = false;
+                server.ViewerSessionEnded += intentional => ended = true;
                 Assert.Equal("cancelled", client.Json("/api/app-connect/cancel", claim)["state"]);
                 Assert.Equal(401, client.Json("/api/app-connect/status", claim).Status);
                 Assert.Equal(401, client.Send("GET", "/api/status", token: token).Status);
+                // The PC is told, so it suspends the display the session had brought up.
+                Assert.True(ended);
 
                 // Five starts a minute per address: two so far.
                 for (int i = 0; i < 3; i++)
