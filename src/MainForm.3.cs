@@ -28,8 +28,10 @@ namespace TabletBridge
         void BuildDisplay() {
             Head("PC에서 태블릿으로 보낼 화면", "아래 모니터 번호와 해상도는 이 PC에 등록된 화면 정보입니다.", "display", "태블릿 전용 화면 선택");
             // Both mode choices clear selectedScreen, so the rebuilt page picks the display again
-            // from the list that is eligible for the new mode.
-            Choice("태블릿용 새 화면", "이 PC에 추가 화면을 만들고 태블릿에 표시합니다.", "추천", extended, "modeExtend", delegate { extended = true; selectedScreen = null; ApplyEvidence(); RenderStep(); }); Choice("PC 화면 표시", "아래에서 고른 PC 화면을 태블릿에 그대로 표시합니다.", "", !extended, "modeMirror", delegate { extended = false; selectedScreen = null; ApplyEvidence(); RenderStep(); });
+            // from the list that is eligible for the new mode. Leaving mirror mode also clears
+            // selectedDisplayId, so a physical display picked there does not keep the display
+            // control's own target from being chosen.
+            Choice("태블릿용 새 화면", "이 PC에 추가 화면을 만들고 태블릿에 표시합니다.", "추천", extended, "modeExtend", delegate { if (!extended) selectedDisplayId = ""; extended = true; selectedScreen = null; ApplyEvidence(); RenderStep(); }); Choice("PC 화면 표시", "아래에서 고른 PC 화면을 태블릿에 그대로 표시합니다.", "", !extended, "modeMirror", delegate { extended = false; selectedScreen = null; ApplyEvidence(); RenderStep(); });
             // The prepare button appears only in extended mode while DisplayControl is not
             // current; its label depends on whether the control is already installed.
             if (extended && !DisplayControl.Current) {
