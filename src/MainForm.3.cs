@@ -84,8 +84,8 @@ namespace TabletBridge
                     if (!done) SetStatus("설치 ZIP에서 준비하지 못했어요", "일치하는 Setup.exe, ZIP과 .parts 파일을 모두 같은 폴더에 두고 다시 시도하세요.", false, true);
                 } catch (Exception ex) { SetStatus("설치 ZIP에서 준비하지 못했어요", ex.Message, false, true); }
                 finally { SetBusy(false); } RenderStep(); }, false);
-            // This also prepares the selected display, or the first eligible one. When there is no
-            // eligible display this returns early, which skips both the busy state and RenderStep.
+            // Prepares the selected display, or the first eligible one when none is selected. When
+            // there is none this returns early, which skips both the busy state and RenderStep.
             Action("Windows 확장 모드로 전환 · 다시 찾기", async delegate { var eligible = DisplayTopology.Eligible(DisplayTopology.GetDisplays(), extended); var choice = eligible.FirstOrDefault(d => d.Device == selectedScreen) ?? eligible.FirstOrDefault(); if (choice == null) { SetStatus("준비할 화면을 먼저 선택하세요", "Windows 디스플레이 설정을 연 뒤 다시 시도해 주세요.", false, true); return; }
                 SetBusy(true); SetStatus("Windows 확장 모드로 전환하고 있어요", "선택한 화면과 가상 화면 준비를 한 곳에서 처리합니다. Windows 권한을 허용해 주세요.", false, false);
                 // A result that is not Ready returns from inside try. The finally block still
