@@ -1,8 +1,9 @@
 /*
  * Holds the main form's session lifecycle and the small form services the wizard pages call. A
  * server starts dormant: pairing switches the tablet's display off until a viewer signs in, the
- * server's ViewerSessionStarted brings the display back and starts capture (MAIN.cs), and
- * ViewerSessionEnded or an end on the PC suspends them again while the server keeps waiting.
+ * server's ViewerSessionStarted brings the display back and starts capture
+ * (MainForm.SessionDisplay.cs), and ViewerSessionEnded or an end on the PC suspends them again
+ * while the server keeps waiting.
  * StopServer and OnClosing tear the server down for good. Beside that live the footer notice, the
  * busy state, back navigation, footer measuring, the DPI layout pass, the quick-connect profile and
  * its startup entry, and the openers of the setup dialog.

@@ -2,11 +2,11 @@
  * Runs the wizard window. The constructor builds a fixed-size layout: a step rail on the left,
  * then a header, a two-column card for step content and an illustration, and a footer with hint,
  * progress and navigation controls. It then wires the polling clock, the tray menu, startup
- * handlers and the update timer. A 1.5-second clock runs Poll (MainForm.7.cs), which probes USB or
- * rescans networks and moves the flow on. Update checks store status text and a downloaded
- * installer path in shared fields, and TryApplyApplicationUpdate later launches that installer and
- * closes the form. When saved tablets load on Shown, the form connects to them instead of showing
- * the wizard.
+ * handlers and the update timer. A 1.5-second clock runs Poll (MainForm.Polling.cs), which
+ * probes USB or rescans networks and moves the flow on. Update checks store status text and a
+ * downloaded installer path in shared fields, and TryApplyApplicationUpdate later launches that
+ * installer and closes the form. When saved tablets load on Shown, the form connects to them
+ * instead of showing the wizard.
  */
 using System;
 using System.Diagnostics;
