@@ -446,7 +446,7 @@ namespace TabletBridge
         /// Leaves a quick connect for Poll to retry on its next eligible tick. The command is the
         /// launch that asked for it; nothing else is read from it here.
         /// </summary>
-        private void QueueQuickRetry(Bridge.TvCommand command)
+        private void QueueQuickRetry(Bridge.LaunchCommand command)
         {
             quickPending = true;
         }

@@ -177,7 +177,7 @@ namespace TabletBridge {
             menu.Items.Add("태블릿 연결 종료",null,(s,e)=>EndCurrentSession());menu.Items.Add("프로그램 종료",null,(s,e)=>{forceExit=true;Close();});
             tray.ContextMenuStrip=menu;menu.Opening+=(s,e)=>DpiMenus.Prepare(menu);tray.DoubleClick+=(s,e)=>RestoreWindow();
             // A close request made before Shown skips all startup work.
-            Shown+=async(s,e)=>{if(closeRequested)return;var command=Bridge.TvCommand.Current();
+            Shown+=async(s,e)=>{if(closeRequested)return;var command=Bridge.LaunchCommand.Current();
                 // With saved tablets, the form connects to them instead of showing the wizard; a
                 // ConnectSaved command also calls ReplaceQuickDesktop.
                 if(remembered.Load()){lastAutoTraySession=remembered.LastUsedUtc;await TryQuickConnectAsync();if(command.Kind=="ConnectSaved")ReplaceQuickDesktop();return;}

@@ -10,7 +10,7 @@ using System;
 
 namespace TabletBridge.Bridge
 {
-    internal sealed class TvCommand
+    internal sealed class LaunchCommand
     {
         /// <summary>
         /// "ConnectSaved", "UpdateCheck", "Repair", or "" for an ordinary launch.
@@ -26,19 +26,19 @@ namespace TabletBridge.Bridge
         /// Parses this process's arguments; the first one it knows decides the kind. The first
         /// element of GetCommandLineArgs is the program itself and is skipped.
         /// </summary>
-        public static TvCommand Current()
+        public static LaunchCommand Current()
         {
             string[] args = Environment.GetCommandLineArgs();
             for (int i = 1; i < args.Length; i++)
             {
                 switch (args[i])
                 {
-                    case "--background": return new TvCommand { Kind = "ConnectSaved" };
-                    case "--update-check": return new TvCommand { Kind = "UpdateCheck" };
-                    case "--repair": return new TvCommand { Kind = "Repair" };
+                    case "--background": return new LaunchCommand { Kind = "ConnectSaved" };
+                    case "--update-check": return new LaunchCommand { Kind = "UpdateCheck" };
+                    case "--repair": return new LaunchCommand { Kind = "Repair" };
                 }
             }
-            return new TvCommand();
+            return new LaunchCommand();
         }
     }
 }
