@@ -185,7 +185,7 @@ namespace TabletBridge
                 TextBlock(extended ? "PC에서 창을 선택한 뒤\nWindows + Shift + ← / →를 눌러\n태블릿 화면 쪽으로 옮겨보세요." : "PC에서 앱을 열거나 화면을 움직여보세요.\n태블릿에서도 같은 화면을 볼 수 있습니다.", 12f, false);
                 TextBlock("PC 창은 연결 후 트레이에서 계속 실행됩니다.\n트레이 아이콘을 두 번 누르면 다시 열립니다.", 10f, false);
                 // Saving a quick profile is offered only for non-USB connections.
-                Action("PC와 태블릿 연결 종료", delegate { EndCurrentSession(); }); Action("화질 · 터치 · 빠른 연결 설정", delegate { OpenDpiSettings(); }); if (flow.Kind != ConnectionKind.Usb) Action("이 화면 설정 기억하기", delegate { SaveQuickProfile(); ShowNotice("저장된 태블릿 앱에서 코드 없이 다시 연결할 수 있습니다.", false); });
+                Action("PC와 태블릿 연결 종료", delegate { EndCurrentSession(); }); Action("화질 · 터치 · 빠른 연결 설정", delegate { OpenConnectionSettings(); }); if (flow.Kind != ConnectionKind.Usb) Action("이 화면 설정 기억하기", delegate { SaveQuickProfile(); ShowNotice("저장된 태블릿 앱에서 코드 없이 다시 연결할 수 있습니다.", false); });
             } Status(); }
         /// <summary>
         /// Joins adapter id and address. Null gives an empty string, so losing a selection also

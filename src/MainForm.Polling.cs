@@ -2,7 +2,7 @@
  * Drives the tablet connection flow from the main form. Poll runs repeatedly: it probes USB or
  * rescans networks, keeps the chosen network in step with what exists, and advances or rewinds the
  * shared flow state machine. TryQuickConnectAsync rebuilds that flow from the saved profile and
- * starts pairing. OpenDpiSettings edits capture settings and the profile in a modal dialog.
+ * starts pairing. OpenConnectionSettings edits capture settings and the profile in a modal dialog.
  * PrepareDisplayControlAsync installs the virtual display control. All of them share flow, server,
  * the selected network, the quickPending/quickSession pair and the polling/closing/busy flags, and
  * discoveryGeneration lets late async results be dropped.
@@ -163,7 +163,7 @@ namespace TabletBridge
             finally { polling = false; }
         }
 
-        void OpenDpiSettings()
+        void OpenConnectionSettings()
         {
             // Declared first so the link and button handlers and the apply callback can capture
             // it. It is assigned before ShowDialog, so none can run while it is still null.
@@ -195,9 +195,9 @@ namespace TabletBridge
             var touch = Check("태블릿에서 PC 조작 허용", 24, 360);
             touch.Checked = AllowInput;
             card.Controls.Add(touch);
-            var daily = Check("PC 전원을 켤 때 자동으로 연결", 24, 404);
-            daily.Checked = remembered.Profile.StartWithWindows;
-            card.Controls.Add(daily);
+            var startWithWindows = Check("PC 전원을 켤 때 자동으로 연결", 24, 404);
+            startWithWindows.Checked = remembered.Profile.StartWithWindows;
+            card.Controls.Add(startWithWindows);
             Label dsummary; LinkLabel dchange;
             DisplayRow(card, DisplaySummary(), out dsummary, out dchange);
             // The display row is shown read-only in this dialog.
@@ -263,7 +263,7 @@ namespace TabletBridge
                 {
                     SaveQuickProfile();
                     QuickProfile p = remembered.Profile;
-                    p.StartWithWindows = daily.Checked; remembered.SetProfile(p);
+                    p.StartWithWindows = startWithWindows.Checked; remembered.SetProfile(p);
                     RegisterStartup(p.StartWithWindows);
                 }
                 form.Close();

@@ -1,8 +1,8 @@
 /*
- * The small kit OpenDpiSettings builds its settings page from: a page root with a heading and a
- * white option card, labels, combo boxes, check boxes, the row that names the display being sent
- * and a bottom action below the card. Every position and size here is a 96-DPI design pixel and
- * none is scaled with Px: the page goes into a DpiDialog, whose DpiLayout records the finished
+ * The small kit OpenConnectionSettings builds its settings page from: a page root with a heading
+ * and a white option card, labels, combo boxes, check boxes, the row that names the display being
+ * sent and a bottom action below the card. Every position and size here is a 96-DPI design pixel
+ * and none is scaled with Px: the page goes into a DpiDialog, whose DpiLayout records the finished
  * layout as its design and scales all of it to the window's DPI.
  */
 using System;
@@ -19,7 +19,7 @@ namespace TabletBridge
         // content ending at 560.
         const int CardWidth = 760, CardContentX = 24, CardContentPadding = 24, CardContentBottom = 560;
         // The page around the card: a 24 margin, the heading above the card, and room below the
-        // card for the bottom action that OpenDpiSettings places at 532 (66 high).
+        // card for the bottom action that OpenConnectionSettings places at 532 (66 high).
         const int PageMargin = 24, CardTop = 108, CardHeight = 412, PageHeight = 622;
 
         /// <summary>
