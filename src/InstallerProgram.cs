@@ -136,7 +136,7 @@ namespace TabletBridge {
    string pcZip=ExtractResource("TabletBridge.InstallPayload",Path.Combine(temporary,"pc.zip"),InstallerPayload.PayloadHash);
    string pcDirectory=Path.Combine(temporary,"pc");SetupService.ExtractVerifiedArchive(pcZip,pcDirectory,CancellationToken.None);ValidatePayload(pcDirectory);
    progress.Report(new SetupProgress{Message="가상 모니터 도구를 준비합니다.",Percent=25});
-   string driverZip=ExtractResource("TabletBridge.VdcArchive",Path.Combine(temporary,"VDD.Control.25.7.23.zip"),"A701F2272E9FCF382849B24F913C6DD07597B3B1116525F2E90182F019609154");
+   string driverZip=ExtractResource("TabletBridge.VdcArchive",Path.Combine(temporary,SetupService.VdcArchiveName),SetupService.VdcArchiveHash);
    string tool=await SetupService.ImportVdcArchiveAsync(driverZip,progress,CancellationToken.None).ConfigureAwait(false);
    progress.Report(new SetupProgress{Message="PC 프로그램을 설치합니다. 실행 중인 연결은 잠시 끊어집니다.",Percent=90});
    // The app is closed only after both packages have been extracted and checked, so a bad package

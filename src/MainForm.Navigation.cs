@@ -142,7 +142,7 @@ namespace TabletBridge
                 if (flow.Kind != ConnectionKind.Usb && remembered.Devices.Length > 0) { SaveQuickProfile(); quickSession = remembered.Profile.Enabled; }
                 // USB uses plain HTTP on loopback port 17890. Network kinds use HTTPS on the
                 // selected address at port 17891.
-                pairAddress = flow.Kind == ConnectionKind.Usb ? "http://127.0.0.1:17890" : "https://" + selectedNetwork.Address + ":17891";
+                pairAddress = flow.Kind == ConnectionKind.Usb ? "http://127.0.0.1:" + BridgeServer.Port : "https://" + selectedNetwork.Address + ":" + BridgeServer.SecurePort;
                 flow.GoNext(); RenderStep();
                 SuspendSessionDisplay(keepViewerClosed);
                 // A failure here, such as the ADB connection failing, reaches the outer catch and

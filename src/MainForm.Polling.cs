@@ -285,8 +285,8 @@ namespace TabletBridge
             // below clears it.
             quickPending = true;
             flow.Reset();
-            // Profile kind 2 selects USB networking; every other value is treated as Wi-Fi.
-            ConnectionKind kind = profile.Kind == 2 ? ConnectionKind.UsbNetwork : ConnectionKind.Wifi;
+            // Profile kind UsbNetwork selects USB networking; any other value is treated as Wi-Fi.
+            ConnectionKind kind = profile.Kind == (int)ConnectionKind.UsbNetwork ? ConnectionKind.UsbNetwork : ConnectionKind.Wifi;
             flow.SelectKind(kind);
             flow.GoNext();
             networks = NetworkDiscovery.GetChoices();

@@ -439,9 +439,9 @@ namespace TabletBridge
                     throw new InvalidOperationException("USB 장치를 확인할 수 없습니다.");
                 // Makes the device's local port 17890 reach the same port on this computer; the
                 // browser intent below then opens that address on the tablet.
-                Run(executable, "-s " + found + " reverse tcp:17890 tcp:17890");
+                Run(executable, "-s " + found + " reverse tcp:" + BridgeServer.Port + " tcp:" + BridgeServer.Port);
                 serial = found;
-                Run(executable, "-s " + serial + " shell am start -a android.intent.action.VIEW -d http://127.0.0.1:17890");
+                Run(executable, "-s " + serial + " shell am start -a android.intent.action.VIEW -d http://127.0.0.1:" + BridgeServer.Port);
                 return serial;
             }
         }
@@ -456,7 +456,7 @@ namespace TabletBridge
                 if (oldSerial != null && executable != null)
                 {
                     // Best effort: a failure to remove the port reversal is ignored.
-                    try { Run(executable, "-s " + oldSerial + " reverse --remove tcp:17890"); }
+                    try { Run(executable, "-s " + oldSerial + " reverse --remove tcp:" + BridgeServer.Port); }
                     catch (Exception) { }
                 }
             }
