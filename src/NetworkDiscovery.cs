@@ -297,7 +297,7 @@ foreach (object value in list)
 {
 try
 {
-var connection = (INativeNetworkConnection)value;
+var connection = (INetworkConnection)value;
 Guid adapterId;
 connection.GetAdapterId(out adapterId);
 if (adapterId == Guid.Empty) continue;
@@ -340,7 +340,7 @@ try { Marshal.FinalReleaseComObject(value); } catch (InvalidComObjectException) 
 /// only GetAdapterId is called.
 /// </summary>
 [ComImport, Guid("DCB00005-570F-4A9B-8D69-199FDBA5723B"), InterfaceType(ComInterfaceType.InterfaceIsDual)]
-private interface INativeNetworkConnection
+private interface INetworkConnection
 {
 [return: MarshalAs(UnmanagedType.Interface)]
 object GetNetwork();
