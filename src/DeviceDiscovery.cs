@@ -68,13 +68,13 @@ namespace TabletBridge
                 var probe = ParseProbe(state.Output, state.Error, state.ExitCode, "");
                 if (probe.State != UsbDeviceState.Ready) return probe;
                 var serialResult = Run(exe, "-d get-serialno", deadline, token);
-                string s = LastLine(serialResult.Output);
+                string serial = LastLine(serialResult.Output);
                 // A failed get-serialno has its own output classified the same way as get-state.
                 if (serialResult.ExitCode != 0) return ParseProbe(serialResult.Output, serialResult.Error, serialResult.ExitCode, "");
                 // A serial of "unknown" or one holding characters outside letters, digits, dot,
                 // underscore and hyphen gives Error rather than Ready.
-                if (!ValidSerial(s)) return Status(UsbDeviceState.Error, "");
-                return Status(UsbDeviceState.Ready, s);
+                if (!ValidSerial(serial)) return Status(UsbDeviceState.Error, "");
+                return Status(UsbDeviceState.Ready, serial);
             }
             catch (OperationCanceledException) { throw; }
             catch (TimeoutException) { return new UsbDeviceStatus { State = UsbDeviceState.Error, Message = "기기 확인 시간이 초과되었습니다. USB 케이블과 휴대폰 화면을 확인하세요." }; }
@@ -121,11 +121,10 @@ namespace TabletBridge
             string[] lines = (output ?? "").Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < lines.Length; i++)
             {
-                string line = lines[i];
-                string t = line.Trim();
-                if (t.Length == 0 || t.StartsWith("List of devices", StringComparison.OrdinalIgnoreCase) ||
-                    t.StartsWith("*", StringComparison.Ordinal)) continue;
-                string[] parts = Regex.Split(t, @"\s+");
+                string line = lines[i].Trim();
+                if (line.Length == 0 || line.StartsWith("List of devices", StringComparison.OrdinalIgnoreCase) ||
+                    line.StartsWith("*", StringComparison.Ordinal)) continue;
+                string[] parts = Regex.Split(line, @"\s+");
                 // A line with only one token has no state and is ignored.
                 if (parts.Length < 2) continue;
                 string serial = parts[0], state = parts[1].ToLowerInvariant();
@@ -223,12 +222,11 @@ namespace TabletBridge
                 if (process == null) throw new InvalidOperationException("ADB process was not created.");
                 // Both streams are read from the start, so a full stdout or stderr pipe buffer
                 // cannot stall the child while we wait for it to exit.
-                Task<string> s = process.StandardOutput.ReadToEndAsync();
-                Task<string> e = process.StandardError.ReadToEndAsync();
+                Task<string> stdout = process.StandardOutput.ReadToEndAsync();
+                Task<string> stderr = process.StandardError.ReadToEndAsync();
                 // The registration kills the process as soon as the token is cancelled, even while
                 // the loop sits in WaitForExit.
-                Action killAction = delegate { Kill(process); };
-                using (CancellationTokenRegistration registration = token.Register(killAction))
+                using (CancellationTokenRegistration registration = token.Register(() => Kill(process)))
                 {
                     try
                     {
@@ -240,7 +238,7 @@ namespace TabletBridge
                         }
                         // After exit the readers may still be draining; this wait is also bounded
                         // by the deadline.
-                        while (!s.IsCompleted || !e.IsCompleted)
+                        while (!stdout.IsCompleted || !stderr.IsCompleted)
                         {
                             token.ThrowIfCancellationRequested();
                             if (deadline.ElapsedMilliseconds >= ProbeTimeoutMs) throw new TimeoutException();
@@ -250,8 +248,8 @@ namespace TabletBridge
                         // result.
                         token.ThrowIfCancellationRequested();
                         return new ProbeResult {
-                            Output = s.GetAwaiter().GetResult(),
-                            Error = e.GetAwaiter().GetResult(),
+                            Output = stdout.GetAwaiter().GetResult(),
+                            Error = stderr.GetAwaiter().GetResult(),
                             ExitCode = process.ExitCode
                         };
                     }
