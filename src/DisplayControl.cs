@@ -114,10 +114,9 @@ namespace TabletBridge
                     if (p.ExitCode != 0 || !Current) throw new InvalidOperationException("가상 화면 자동 연결 준비를 완료하지 못했습니다.");
                 }
                 // Return the display service to idle before reporting success.
-                Action idleAction = delegate { Idle(); };
                 // Idle blocks on pipe I/O (up to 2.5 s to connect and 12 s for the reply), so it
                 // runs on the pool too.
-                await Task.Run(idleAction).ConfigureAwait(true);
+                await Task.Run(() => Idle()).ConfigureAwait(true);
             }
             finally
             {

@@ -314,17 +314,17 @@ namespace TabletBridge
                 PathInfo[] active; ModeInfo[] modes;
                 int result = ReadPaths(2, out active, out modes);
                 if (result != 0) return result;
-                PathInfo[] available = active.Where(p => MatchesVirtual(p, id)).ToArray();
+                PathInfo[] matching = active.Where(p => MatchesVirtual(p, id)).ToArray();
                 if (!enabled) {
                     // Already off: success when the display exists among all paths, otherwise not
                     // found.
-                    if (available.Length == 0) return IsKnownVirtual(id) ? 0 : 1168;
+                    if (matching.Length == 0) return IsKnownVirtual(id) ? 0 : 1168;
                     if (!active.Any(p => !IsVirtual(SessionTarget(p).path, SessionTarget(p).friendly)))
                         return 5;
                     // Caches the source and target modes only when both indexes point into the
                     // mode array, so switching back on can restore the display's resolution and
                     // position.
-                    PathInfo virtualPath = available[0];
+                    PathInfo virtualPath = matching[0];
                     if (virtualPath.source.modeIndex < modes.Length &&
                         virtualPath.target.modeIndex < modes.Length)
                         suspendedModes[id] = Tuple.Create(virtualPath,
@@ -332,11 +332,11 @@ namespace TabletBridge
                             modes[virtualPath.target.modeIndex]);
                     // Applying the active paths without this one turns it off. The mode array
                     // stays whole because the remaining paths still index into it.
-                    PathInfo[] inactive = active.Where(p => !MatchesVirtual(p, id)).ToArray();
-                    return inactive.Length == 0 ? 5 : ApplySessionPaths(inactive, modes);
+                    PathInfo[] remaining = active.Where(p => !MatchesVirtual(p, id)).ToArray();
+                    return remaining.Length == 0 ? 5 : ApplySessionPaths(remaining, modes);
                 }
                 // Already active, so there is nothing to do.
-                if (available.Length > 0) return 0;
+                if (matching.Length > 0) return 0;
                 result = ReadPaths(1, out PathInfo[] persistent, out ModeInfo[] persistentModes);
                 if (result != 0) return result;
                 // The target must be available and match id, and its source must not already be
@@ -349,9 +349,9 @@ namespace TabletBridge
                 // Without a cached entry, falls back to the modes Windows stored for this display
                 // (flag 4, QDC_DATABASE_CURRENT). FirstOrDefault yields a zeroed path when nothing
                 // matches, and the repeated MatchesVirtual check rejects it.
-                if (!suspendedModes.TryGetValue(id, out saved) && ReadPaths(4, out PathInfo[] saved2,
+                if (!suspendedModes.TryGetValue(id, out saved) && ReadPaths(4, out PathInfo[] savedPaths,
                     out ModeInfo[] savedModes) == 0) {
-                    PathInfo candidate = saved2.FirstOrDefault(p => MatchesVirtual(p, id));
+                    PathInfo candidate = savedPaths.FirstOrDefault(p => MatchesVirtual(p, id));
                     if (candidate.source.modeIndex < savedModes.Length &&
                         candidate.target.modeIndex < savedModes.Length && MatchesVirtual(candidate, id))
                         saved = Tuple.Create(candidate, savedModes[candidate.source.modeIndex],

@@ -145,7 +145,7 @@ namespace PrilaTec.Streaming
                     // The duplication needs the Output1Id interface of the output and a device
                     // created on the same adapter; the order matters because Duplicate takes that
                     // device.
-                    int driverType; if (Marshal.QueryInterface(output, ref id, out output1) < 0 || D3D11CreateDevice(adapter, 0, IntPtr.Zero, 0x20, IntPtr.Zero, 0, 7, out device, out driverType, out context) < 0 || Method<Duplicate>(output1, 22)(output1, device, out duplication) < 0)
+                    int featureLevel; if (Marshal.QueryInterface(output, ref id, out output1) < 0 || D3D11CreateDevice(adapter, 0, IntPtr.Zero, 0x20, IntPtr.Zero, 0, 7, out device, out featureLevel, out context) < 0 || Method<Duplicate>(output1, 22)(output1, device, out duplication) < 0)
                     {
                         // Releases whatever device or context was already created so a later
                         // adapter starts from zero handles.
