@@ -348,7 +348,7 @@ namespace TabletBridge
         /// <summary>
         /// Same setup, with other ports and another certificate source.
         /// </summary>
-        internal BridgeServer(CaptureEngine c, RememberedDevices d, int u, int t, Func<X509Certificate2> cert) : this(c, d) { usbPort = u; tlsPort = t; loadCertificate = cert; }
+        internal BridgeServer(CaptureEngine captureEngine, RememberedDevices remembered, int usbPort, int tlsPort, Func<X509Certificate2> loadCertificate) : this(captureEngine, remembered) { this.usbPort = usbPort; this.tlsPort = tlsPort; this.loadCertificate = loadCertificate; }
         /// <summary>
         /// Identity sent to native clients and to discovery, which reads it through a delegate; a
         /// new object is built on each read.
@@ -473,8 +473,7 @@ namespace TabletBridge
                         if (!running || expectedGeneration != generation || clients.Count >= 12 || !IsPrivateAddress(address)) { client.Close(); continue; }
                         clients.Add(client);
                     }
-                    var accepted = client;
-                    ThreadPool.QueueUserWorkItem(delegate { Serve(accepted, tls, expectedGeneration, identity); });
+                    ThreadPool.QueueUserWorkItem(delegate { Serve(client, tls, expectedGeneration, identity); });
                 }
             }) { IsBackground = true, Name = tls ? "TabletBridge TLS" : "TabletBridge USB" }.Start();
         }
@@ -981,7 +980,7 @@ namespace TabletBridge
             lock (gate)
             {
                 if (!running || token.Length == 0) return;
-                sessionWasClosed = false; endedSessionToken = ""; sessionEndDelivered.Reset();
+                ResetSessionControl();
             }
             callback = ViewerSessionStarted;
             if (callback != null) callback();

@@ -143,7 +143,7 @@ namespace TabletBridge
         /// </summary>
         public static Task<bool> ConfigureAsync(bool enable, NetworkChoice network = null, string peer = "")
         {
-            if (enable && (network == null || !Guid.TryParse(network.AdapterId, out var selectedAdapter)
+            if (enable && (network == null || !Guid.TryParse(network.AdapterId, out _)
                 || !NetworkAccess.IsReady(network, true)))
                 throw new ArgumentException("연결할 PC 네트워크를 먼저 선택하세요.");
             // Normalises the peer only when enabling. A disable keeps whatever peer was passed,

@@ -132,7 +132,7 @@ namespace TabletBridge
         /// <summary>
         /// The copies leave out SecretHash, so callers never receive the stored hashes.
         /// </summary>
-        public RememberedDevice[] Devices { get { lock (gate) return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(state.Devices, d => new RememberedDevice { Id = d.Id, Name = d.Name, AddedUtc = d.AddedUtc })); } }
+        public RememberedDevice[] Devices { get { lock (gate) return state.Devices.Select(d => new RememberedDevice { Id = d.Id, Name = d.Name, AddedUtc = d.AddedUtc }).ToArray(); } }
         /// <summary>
         /// Accepts 16 to 80 letters, digits, underscores or hyphens. The \A and \z anchors also
         /// reject a trailing newline.
@@ -171,7 +171,7 @@ namespace TabletBridge
             lock (gate)
             {
                 var d = state.Devices.FirstOrDefault(x => x.Id == id);
-                return d != null && Fixed(d.SecretHash, Hash(secret));
+                return d != null && FixedEquals(d.SecretHash, Hash(secret));
             }
         }
         /// <summary>
@@ -225,7 +225,7 @@ namespace TabletBridge
         /// XORs the lengths, then ORs together the XOR of each character pair across the shorter
         /// length without stopping early. The result is zero only for identical strings.
         /// </summary>
-        static bool Fixed(string a, string b)
+        static bool FixedEquals(string a, string b)
         {
             if (a == null || b == null) return false;
             int r = a.Length ^ b.Length;
