@@ -43,7 +43,7 @@ namespace TabletBridge {
     // The font size multiplies in the horizontal scale of the current world transform and the
     // 96/72 point-to-pixel ratio, with a floor of 5. For example, scale 1.1 under a transform of
     // 1.5 gives 8*1.1*1.5*96/72 = 17.6 pixels.
-    float ScreenPixels;using(var mx=g.Transform)ScreenPixels=mx.Elements[0];using(var f=new Font("맑은 고딕",Math.Max(5,8*scale*ScreenPixels*96/72),FontStyle.Bold,GraphicsUnit.Pixel))WizardTheme.Text(g,"이 PC 허용",f,WizardTheme.Ink,new Rectangle((int)(x+15*scale),(int)(y+42*scale),(int)(64*scale),(int)(19*scale)),TextFormatFlags.HorizontalCenter|TextFormatFlags.SingleLine);
+    float transformScale;using(var mx=g.Transform)transformScale=mx.Elements[0];using(var f=new Font("맑은 고딕",Math.Max(5,8*scale*transformScale*96/72),FontStyle.Bold,GraphicsUnit.Pixel))WizardTheme.Text(g,"이 PC 허용",f,WizardTheme.Ink,new Rectangle((int)(x+15*scale),(int)(y+42*scale),(int)(64*scale),(int)(19*scale)),TextFormatFlags.HorizontalCenter|TextFormatFlags.SingleLine);
     WizardTheme.FillRound(g,WizardTheme.Accent,new RectangleF(x+32*scale,y+65*scale,42*scale,11*scale),3*scale);
    }else{
     WizardTheme.FillRound(g,Color.FromArgb(212,242,232),new RectangleF(x+15*scale,y+25*scale,64*scale,28*scale),4*scale);
@@ -54,9 +54,9 @@ namespace TabletBridge {
   protected override void OnPaint(PaintEventArgs e){
    // The client size is converted to 96-DPI units before the DPI scale is applied. The panel
    // height is HeightDips-35 clamped to 220..300 and sits slightly above centre, so a
-   // 400-unit-tall control gets h=300 and y=34. The zoom iz fits the scene into the panel, so
+   // 400-unit-tall control gets h=300 and y=34. The zoom fits the scene into the panel, so
    // width 300 and h 300 give min(1.15, 1.04)=1.04.
-   var g=e.Graphics;g.SmoothingMode=SmoothingMode.AntiAlias;float s=DpiFonts.LayoutDpi(this)/96f;var sz=ClientSize;int WidthDips=(int)(sz.Width/s),HeightDips=(int)(ClientSize.Height/s);g.ScaleTransform(s,s);int h=Math.Min(300,Math.Max(220,HeightDips-35)),y=Math.Max(8,(HeightDips-h)/2-16);WizardTheme.FillRound(g,Color.FromArgb(240,248,246),new RectangleF(4,y,WidthDips-8,h),16);var state=g.Save();float iz=Math.Min((WidthDips-24)/240f,(h-60)/230f);g.TranslateTransform((WidthDips-240*iz)/2,y+18);g.ScaleTransform(iz,iz);
+   var g=e.Graphics;g.SmoothingMode=SmoothingMode.AntiAlias;float s=DpiFonts.LayoutDpi(this)/96f;int WidthDips=(int)(ClientSize.Width/s),HeightDips=(int)(ClientSize.Height/s);g.ScaleTransform(s,s);int h=Math.Min(300,Math.Max(220,HeightDips-35)),y=Math.Max(8,(HeightDips-h)/2-16);WizardTheme.FillRound(g,Color.FromArgb(240,248,246),new RectangleF(4,y,WidthDips-8,h),16);var state=g.Save();float zoom=Math.Min((WidthDips-24)/240f,(h-60)/230f);g.TranslateTransform((WidthDips-240*zoom)/2,y+18);g.ScaleTransform(zoom,zoom);
    if(Scene=="authorize")Tablet(g,72,20,1.1f,true);
    else if(Scene=="prepare"){Pc(g,45,42,1.25f);using(var p=new Pen(WizardTheme.Accent,6){StartCap=LineCap.Round,EndCap=LineCap.Round}){g.DrawLine(p,105,70,105,117);g.DrawLine(p,87,104,105,121);g.DrawLine(p,105,121,124,103);}}
    else{Pc(g,12,31,1);Tablet(g,144,89,.83f,false);

@@ -100,7 +100,7 @@ namespace TabletBridge
             working = true; next.Enabled = false; progress.Visible = true;
             // Progress is built on the UI thread, so OnProgress is posted back to it even though
             // Install reports from a pool thread.
-            var report = new Progress<SetupProgress>(new System.Action<SetupProgress>(OnProgress));
+            var report = new Progress<SetupProgress>(OnProgress);
             try
             {
                 // Install returns a path, and that path is what OpenDriver later opens.

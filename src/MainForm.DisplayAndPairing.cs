@@ -39,7 +39,7 @@ namespace TabletBridge
                 Action(label, async delegate { await PrepareDisplayAsync(); RenderStep(); }, true);
                 TextBlock("이 PC에 한 번만 준비합니다. 태블릿 연결이 끝나면 Windows의 추가 디스플레이도 해제됩니다.", 10f, false);
             } else if (extended) Action("가상 화면 제어 다시 준비", async delegate { await PrepareDisplayAsync(); RenderStep(); });
-            var all = DisplayTopology.GetDisplays(); var usable = DisplayTopology.Eligible(all, extended); screenCount = Screen.AllScreens.Length;
+            var usable = DisplayTopology.Eligible(DisplayTopology.GetDisplays(), extended); screenCount = Screen.AllScreens.Length;
             if (usable.Length > 0) {
                 // The selection is resolved in order: matching device name, then matching stable
                 // id, then a default. For example, if the saved device has vanished but its
@@ -222,10 +222,10 @@ namespace TabletBridge
             flow.PermissionReady = usb ? currentUsb.State == UsbDeviceState.Ready : NetworkAccess.IsReady(selectedNetwork, CheckConnectionPermission(selectedNetwork, allowedPeer));
             // Matches the selected device and also its stable id when one is stored, so a
             // different display that reuses the device name is rejected.
-            DisplayChoice check = DisplayTopology.GetDisplays().FirstOrDefault(d => d.Device == selectedScreen && (string.IsNullOrEmpty(selectedDisplayId) || d.StableId == selectedDisplayId));
+            DisplayChoice chosen = DisplayTopology.GetDisplays().FirstOrDefault(d => d.Device == selectedScreen && (string.IsNullOrEmpty(selectedDisplayId) || d.StableId == selectedDisplayId));
             // && binds tighter than ||. The display is ready when the matched display is eligible,
             // or when extended mode has an installed control that owns the selected id.
-            flow.DisplayReady = check != null && DisplayTopology.Eligible(new[] { check }, extended).Length == 1 || extended && DisplayControl.Installed && DisplayControl.OwnsTarget(selectedDisplayId);
+            flow.DisplayReady = chosen != null && DisplayTopology.Eligible(new[] { chosen }, extended).Length == 1 || extended && DisplayControl.Installed && DisplayControl.OwnsTarget(selectedDisplayId);
             // With live checks in extended mode, an outdated display control always overrides
             // readiness.
             if (extended && liveChecks && !DisplayControl.Current) flow.DisplayReady = false;

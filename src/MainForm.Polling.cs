@@ -83,10 +83,10 @@ namespace TabletBridge
                     if (quickSession)
                     {
                         var q = remembered.Profile;
-                        NetworkChoice qualifiedNetwork = NetworkDiscovery.ResolveSaved(
+                        NetworkChoice profileNetwork = NetworkDiscovery.ResolveSaved(
                             networks, q.NetworkId, q.NetworkAddress);
                         if (!restoringSessionDisplay && selectedIdentityBefore !=
-                            NetworkIdentity(qualifiedNetwork))
+                            NetworkIdentity(profileNetwork))
                         {
                             await TryQuickConnectAsync();
                             return;

@@ -97,13 +97,13 @@ namespace TabletBridge
         /// </summary>
         private void Reflow()
         {
-            if (mainPage == null || displayColumns == null || arrangingMain) return;
+            if (mainPage == null || cardColumns == null || arrangingMain) return;
             if (layoutReady) ApplyMainLayout();
             bool narrow = ClientSize.Width < 850;
             illustration.Visible = !narrow;
             // The two column widths add up to 100 in both layouts.
-            displayColumns.ColumnStyles[0].Width = narrow ? 100 : 64;
-            displayColumns.ColumnStyles[1].Width = narrow ? 0 : 36;
+            cardColumns.ColumnStyles[0].Width = narrow ? 100 : 64;
+            cardColumns.ColumnStyles[1].Width = narrow ? 0 : 36;
             rail.Visible = ClientSize.Width >= 720;
             // Navigation is measured and content widths are refitted after visibility changes, so
             // both use the final column sizes.

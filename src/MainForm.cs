@@ -41,7 +41,7 @@ namespace TabletBridge {
         int quickRetryTick;
         long lastAutoTraySession;
         string selectedDisplayId="";
-        TableLayoutPanel mainPage,displayColumns;
+        TableLayoutPanel mainPage,cardColumns;
         ConnectionFlow flow=new ConnectionFlow();
         readonly CaptureEngine capture=new CaptureEngine();
         AdbBridge adb=new AdbBridge();
@@ -138,7 +138,7 @@ namespace TabletBridge {
             statusBar.Controls.Add(stepLabel);statusBar.Controls.Add(aboutLink);header.Controls.Add(statusBar,0,0);header.Controls.Add(title,0,1);header.Controls.Add(subtitle,0,2);page.Controls.Add(header,0,0);
             var card=new RoundedPanel{Dock=DockStyle.Fill,Margin=Padding.Empty};
             var columns=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2,RowCount=1,BackColor=Color.White};
-            displayColumns=columns;
+            cardColumns=columns;
             // The card splits 64/36 between step content and illustration; content flows top-down
             // without wrapping and scrolls, and FitContent runs whenever its size changes.
             columns.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,64));columns.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,36));content.Dock=DockStyle.Fill;content.FlowDirection=FlowDirection.TopDown;content.WrapContents=false;content.AutoScroll=true;content.BackColor=Color.White;content.Margin=new Padding(0,0,20,0);content.Name="currentStepContent";content.SizeChanged+=(s,e)=>FitContent();

@@ -47,7 +47,7 @@ namespace TabletBridge
         private bool closeAfterOperation;
         /// <summary>
         /// Installer path from SetupService; RefreshStatus replaces it on every refresh and
-        /// ReportVdc sets it after a download.
+        /// PrepareVdc sets it after a download.
         /// </summary>
         private string vdcPath;
         private readonly Color ink = Color.FromArgb(28, 40, 58);
@@ -189,9 +189,9 @@ namespace TabletBridge
             monitorStatus.Name = "monitorSetupStatus"; monitorStatus.AutoSize = true; monitorStatus.MaximumSize = new Size(730, 70); monitorStatus.Margin = new Padding(0, 0, 0, 16);
             flow.Controls.Add(monitorStatus);
             prepareMonitor.Name = "prepareMonitor"; prepareMonitor.Text = "설치 도구 다운로드"; prepareMonitor.Width = 190; Style(prepareMonitor, true);
-            // Download is cancellable; ReportVdc stores the downloaded path in vdcPath for the
+            // Download is cancellable; PrepareVdc stores the downloaded path in vdcPath for the
             // open button.
-            prepareMonitor.Click += async delegate { await RunOperation(ReportVdc, true); };
+            prepareMonitor.Click += async delegate { await RunOperation(PrepareVdc, true); };
             openMonitor.Name = "openMonitor"; openMonitor.Text = "설치 도구 열기"; openMonitor.Width = 160; Style(openMonitor, false);
             openMonitor.Click += delegate
             {
@@ -209,7 +209,7 @@ namespace TabletBridge
             flow.Controls.Add(Paragraph("① 설치 도구에서 Display Driver → Install을 누르고 Windows 권한 요청을 승인합니다.\n② 아래 '화면 확장 적용'을 누릅니다.\n③ 닫기 후 메인 화면에서 새로 고침을 눌러 추가 화면을 선택합니다.", 92));
             row = Buttons();
             row.Controls.Add(MakeButton("화면 확장 적용", 160, delegate { TryAction(ApplyExtend); }, false));
-            row.Controls.Add(MakeButton("Windows 화면 배치", 185, delegate { OpenWindows("ms-settings:display"); }, false));
+            row.Controls.Add(MakeButton("Windows 화면 배치", 185, delegate { Open("ms-settings:display"); }, false));
             row.Controls.Add(MakeButton("설치 후 다시 확인", 180, delegate { RefreshStatus(); operationStatus.Text = "화면 목록과 준비 상태를 다시 확인했습니다."; }, false));
             flow.Controls.Add(row);
             flow.Controls.Add(Paragraph("다운로드 완료와 드라이버 설치 완료는 서로 다릅니다.\n드라이버 설치·제거는 열리는 공식 Windows 설치 창에서 진행합니다. 오디오 드라이버는 필요하지 않습니다.", 65));
@@ -223,7 +223,7 @@ namespace TabletBridge
             usbStatus.Name = "usbSetupStatus"; usbStatus.AutoSize = true; usbStatus.MaximumSize = new Size(730, 70); usbStatus.Margin = new Padding(0, 0, 0, 16);
             flow.Controls.Add(usbStatus);
             var terms = new LinkLabel { Text = "Google Android SDK 이용약관 열기", AutoSize = true, Margin = new Padding(0, 0, 0, 10), Name = "sdkTermsLink" };
-            terms.LinkClicked += delegate { OpenWindows("https://developer.android.com/studio/terms"); }; flow.Controls.Add(terms);
+            terms.LinkClicked += delegate { Open("https://developer.android.com/studio/terms"); }; flow.Controls.Add(terms);
             sdkConsent.Name = "sdkConsent";
             sdkConsent.Text = "위 Android SDK 이용약관을 확인했으며 동의합니다.";
             sdkConsent.AutoSize = true;
@@ -237,7 +237,7 @@ namespace TabletBridge
                 // Consent is needed only when no existing tool is found; with a tool present the
                 // download path runs without the checkbox.
                 if (!sdkConsent.Checked && AdbBridge.Find() == null) { operationStatus.Text = "Google SDK 이용약관을 확인하고 동의를 선택하세요."; return; }
-                await RunOperation(ReportAdb, true);
+                await RunOperation(PrepareAdb, true);
             };
             var row = Buttons(); row.Controls.Add(prepareUsb); row.Controls.Add(MakeButton("준비 상태 새로 고침", 190, delegate { RefreshStatus(); }, false)); flow.Controls.Add(row);
             Title(flow, "Android에서 한 번만 준비하세요");
@@ -268,14 +268,14 @@ namespace TabletBridge
             flow.Controls.Add(Paragraph("USB 테더링은 USB 네트워크를, PC의 모바일 핫스팟은 핫스팟 연결을 고르세요.\n회사에서 기기 간 통신을 차단하면 IT 관리자의 허용이 필요합니다.\n자동 검색을 사용할 수 없으면 태블릿 앱에서 PC 주소를 직접 입력하세요.", 110));
         }
 
-        private async Task<string> ReportVdc(IProgress<SetupProgress> report, CancellationToken token)
+        private async Task<string> PrepareVdc(IProgress<SetupProgress> report, CancellationToken token)
         {
             // Assigned only when the download finishes; on cancel or error the exception skips
             // this and the finally block's refresh sets vdcPath from FindVdc.
             vdcPath = await SetupService.PrepareVdcAsync(report, token);
             return "다운로드 완료. '설치 도구 열기'에서 Display Driver의 Install을 눌러주세요.";
         }
-        private async Task<string> ReportAdb(IProgress<SetupProgress> report, CancellationToken token)
+        private async Task<string> PrepareAdb(IProgress<SetupProgress> report, CancellationToken token)
         {
             // Passes the checkbox state through so SetupService receives the consent given in the
             // dialog.
@@ -389,7 +389,7 @@ namespace TabletBridge
             try { action(); }
             catch (Exception ex) { operationStatus.ForeColor = Color.FromArgb(190, 40, 45); operationStatus.Text = ex.Message; }
         }
-        private void OpenWindows(string target)
+        private void Open(string target)
         {
             // Shell execution lets a settings URI or a web page open in its registered handler;
             // failures go through TryAction.
