@@ -129,7 +129,7 @@ namespace TabletBridge
 				footerHint.Text = p.Message;
 				// A negative Percent shows a marquee. Other values are clamped to 0–100, so 130
 				// becomes 100.
-				progress.Style = ((p.Percent < 0) ? ProgressBarStyle.Marquee : ProgressBarStyle.Continuous);
+				progress.Style = p.Percent < 0 ? ProgressBarStyle.Marquee : ProgressBarStyle.Continuous;
 				if (p.Percent >= 0)
 				{
 					progress.Value = Math.Max(0, Math.Min(100, p.Percent));
@@ -142,7 +142,7 @@ namespace TabletBridge
 			return NetworkDiscovery.GetChoices();
 		}
 
-		static bool UsbUniqueFilter(NetworkChoice n)
+		static bool UsbNetworkFilter(NetworkChoice n)
 		{
 			return n.UsbNetwork;
 		}
@@ -170,7 +170,7 @@ namespace TabletBridge
 			public ScreenItem(Screen screen)
 			{
 				Device = screen.DeviceName;
-				label = ((screen.Primary ? "PC 주 화면" : "보조 화면") + " · " + screen.Bounds.Width + " × " + screen.Bounds.Height);
+				label = (screen.Primary ? "PC 주 화면" : "보조 화면") + " · " + screen.Bounds.Width + " × " + screen.Bounds.Height;
 			}
 
 			public override string ToString()
