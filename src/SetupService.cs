@@ -21,7 +21,7 @@ namespace TabletBridge
     internal static class SetupService
     {
         /// <summary>
-        /// The archive and hash InstallerProgram embeds and checks.
+        /// The same archive and hash InstallerProgram embeds and checks.
         /// </summary>
         internal const string VdcArchiveName = "VDD.Control.25.7.23.zip";
         internal const string VdcArchiveHash = "A701F2272E9FCF382849B24F913C6DD07597B3B1116525F2E90182F019609154";
